@@ -1,0 +1,9 @@
+using System;
+
+namespace OpenSplash.GUI.Views
+{
+	/// <summary>
+	/// On loaded event handler
+	/// </summary>
+	public delegate void OnLoadedHandler(object sender, EventArgs e);
+}

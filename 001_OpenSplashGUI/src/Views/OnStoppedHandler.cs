@@ -1,0 +1,9 @@
+using System;
+
+namespace OpenSplash.GUI.Views
+{
+	/// <summary>
+	/// On stopped event handler
+	/// </summary>
+	public delegate void OnStoppedHandler(object sender, EventArgs e);
+}

@@ -1,0 +1,14 @@
+namespace OpenSplash.Management
+{
+    /// <summary>
+    /// Playback mode. The numbers are explicit, so changing one changes the value stored or sent
+    /// for that state.
+    /// </summary>
+    public enum InterruptState
+    {
+        Regular = 0,
+        Override = 1,
+        Blank = 2,
+        Diagnostics = 112
+    }
+}

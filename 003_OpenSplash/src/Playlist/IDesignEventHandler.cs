@@ -1,0 +1,7 @@
+namespace OpenSplash.Playlist
+{
+    public interface IDesignEventHandler
+    {
+        void HandleDesignEvent(IDesignEvent designEvent);
+    }
+}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using OpenSplash.Extensions;
 
 namespace OpenSplash.Tasks
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using OpenSplash.Utils;
-using OpenSplash.Extensions;
 
 using OpenSplash.Logging;
 using System.Reflection;

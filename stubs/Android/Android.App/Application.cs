@@ -1,0 +1,36 @@
+// Stand-in for Android's Application and Activity: plain objects whose OnCreate the host's
+// launcher calls.
+using System;
+using Android.Content;
+using Android.Runtime;
+
+namespace Android.App
+{
+	public class Application : ContextWrapper
+	{
+		public Application() { }
+
+		protected Application(IntPtr javaReference, JniHandleOwnership transfer) { }
+
+		public virtual void OnCreate() { }
+	}
+
+	public class Activity : ContextWrapper
+	{
+	}
+
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class ApplicationAttribute : Attribute
+	{
+	}
+}
+
+namespace Android.Runtime
+{
+	public enum JniHandleOwnership
+	{
+		DoNotTransfer,
+		TransferLocalRef,
+		TransferGlobalRef
+	}
+}

@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using OpenSplash.Logging;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OpenSplash.Tests
+{
+	public class LoggingTests
+	{
+		public LoggingTests()
+		{
+			Host.Start();
+		}
+
+		const string LogFile = "/sdcard/Android/data/Elnero.Splash/files/tmp/log";
+
+		[Fact]
+		public void NonDebugLinesReachOverlayLogFileAndLogcat()
+		{
+			string overlay = null;
+			OnLogAppended handler = (s, e) => overlay = e.LogMessage;
+			LogManager.LogAppended += handler;
+			var stdout = Console.Out;
+			var logcat = new StringWriter();
+			Console.SetOut(logcat);
+			try
+			{
+				var logger = LogManager.GetLogger(typeof(LoggingTests));
+				logger.Debug("debug line");
+				for (int i = 1; i <= 6; i++)
+					logger.InfoFormat("line {0}", i);
+			}
+			finally
+			{
+				Console.SetOut(stdout);
+				LogManager.LogAppended -= handler;
+			}
+
+			var shown = overlay.Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+			Assert.Equal(5, shown.Length);
+			Assert.EndsWith(" - line 2", shown[0]);
+			Assert.EndsWith(" - line 6", shown[4]);
+			Assert.DoesNotContain("debug line", overlay);
+			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", File.ReadAllText(LogFile));
+			Assert.Contains("I/splash(", logcat.ToString());
+			Assert.Contains("D/splash(", logcat.ToString());
+		}
+
+		[Fact]
+		public void RemoteLoggingSendsLinesOnlyWhenSwitchedOn()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			try
+			{
+				var off = NewNetAppender(null, port);
+				off.Append(Event("not sent"));
+				Thread.Sleep(500);
+				Assert.False(listener.Pending());
+
+				var on = NewNetAppender("true", port);
+				using (var client = listener.AcceptTcpClient())
+				using (var reader = new StreamReader(client.GetStream()))
+				{
+					on.Append(Event("remote line"));
+					client.ReceiveTimeout = 5000;
+					Assert.EndsWith("- remote line", reader.ReadLine());
+				}
+			}
+			finally
+			{
+				listener.Stop();
+				File.Delete(PreferencesFile);
+			}
+		}
+
+		static string PreferencesFile
+		{
+			get { return "/sdcard/Android/data/Elnero.Splash/shared_prefs/Elnero.Splash_preferences"; }
+		}
+
+		static Logging.Android.NetAppender NewNetAppender(string enabled, int port)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(PreferencesFile));
+			File.Delete(PreferencesFile);
+			if (enabled != null)
+				File.WriteAllLines(PreferencesFile, new[] {
+				"OpenSplash.Logging.iOS.Log.EnableRemoteLog=" + enabled,
+				"OpenSplash.Logging.iOS.Log.LogServerIP=127.0.0.1",
+				"OpenSplash.Logging.iOS.Log.LogServerPort=" + port });
+			return new Logging.Android.NetAppender(new Logging.Mobile.LoggingContext("splash"));
+		}
+
+		static Logging.Mobile.LoggingEvent Event(string message)
+		{
+			return new Logging.Mobile.LoggingEvent(DateTime.Now, "test", 1, Logging.Mobile.LoggingLevel.INFO, "test", message);
+		}
+	}
+}

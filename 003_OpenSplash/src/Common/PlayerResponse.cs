@@ -17,5 +17,11 @@ namespace OpenSplash.Common
 
         [DataMember(Order = 1)]
         public List<PlayerVariable> PlayerVariables { get; set; }
+
+        /// <summary>
+        /// The server's clock, as a time_t.
+        /// </summary>
+        [DataMember(Order = 2)]
+        public long ServerUtc { get; set; }
     }
 }

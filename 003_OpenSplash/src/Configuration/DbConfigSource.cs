@@ -47,6 +47,11 @@ namespace OpenSplash.Configuration
             }
         }
 
+        public override void Reload()
+        {
+            Load();
+        }
+
         /// <summary>
         /// Writes every section in a single Update call. Nothing is deleted, so rows for sections
         /// no longer held stay in the table.

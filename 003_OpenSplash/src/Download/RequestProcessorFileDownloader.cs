@@ -1,18 +1,14 @@
 using Agatha.Common;
-using Agatha.Common.WCF;
+using OpenSplash.Network.Wcf;
 using OpenSplash.Addins;
 using OpenSplash.Common;
-using OpenSplash.Communication.DataContracts;
-using OpenSplash.Data.Sqlite;
 using OpenSplash.DataAccess;
 using OpenSplash.Download;
 using OpenSplash.Environment;
 using OpenSplash.IO;
 using OpenSplash.Network;
-using OpenSplash.Network.Authentication;
 using OpenSplash.Network.Wcf;
 using OpenSplash.Tasks;
-using OpenSplash.Threading;
 using OpenSplash.Utils;
 using System;
 using System.Linq;
@@ -21,10 +17,9 @@ using System.ComponentModel;
 using System.Threading;
 using Hyena.Data.Sqlite;
 using Hyena;
-using Agatha.Common.InversionOfControl;
-using OpenSplash.Data;
 using System.Data;
 using OpenSplash.ServiceStack;
+using OpenSplash.RateLimiters;
 
 namespace OpenSplash.Download
 {
@@ -130,7 +125,7 @@ namespace OpenSplash.Download
                     partialDownload.CurrentChunkIndex));
 
 				path = OpenSplash.Environment.Paths.RecreateTempFilePath(partialDownload.TempFileID);
-				var fileSize = File.GetSize(path);
+				var fileSize = OpenSplash.IO.File.GetSize(path);
 				// Resume only if the temp file length equals the recorded byte count; otherwise
 				// the chunk index stays at its default and the file is deleted so the download
 				// restarts.
@@ -147,7 +142,7 @@ namespace OpenSplash.Download
                         partialDownload.BytesDownloaded,
                         fileSize));
 
-					File.Delete(path);
+					OpenSplash.IO.File.Delete(path);
 				}
 			}
 
@@ -164,7 +159,7 @@ namespace OpenSplash.Download
 
 					// A target already on disk counts as completed without transferring anything,
 					// though the dispatcher already holds the request.
-					if (File.Exists(this.FileDownload.File.Target))
+					if (OpenSplash.IO.File.Exists(this.FileDownload.File.Target))
 					{
                         logger.Warn(string.Format("File '{0}' already exist on disk.", this.FileDownload.File.Target));
 
@@ -242,10 +237,10 @@ namespace OpenSplash.Download
 					{
 						// If another process placed the target meanwhile, the temp file is not
 						// moved, yet the download is still reported complete.
-						if (!File.Exists(this.FileDownload.File.Target))
+						if (!OpenSplash.IO.File.Exists(this.FileDownload.File.Target))
 						{
 							OpenSplash.IO.Directory.Create(System.IO.Path.GetDirectoryName(this.FileDownload.File.Target.LocalPath));
-							File.Move(path, this.FileDownload.File.Target);
+							OpenSplash.IO.File.Move(path, this.FileDownload.File.Target);
 						}
 
 						this.FileDownload.Status = FileDownloadStatus.Completed;
@@ -293,11 +288,11 @@ namespace OpenSplash.Download
 
 		private void CleanTempFile(Uri path)
 		{
-			if (File.Exists(path))
+			if (OpenSplash.IO.File.Exists(path))
 			{
 				try
 				{
-					File.Delete(path);
+					OpenSplash.IO.File.Delete(path);
 				}
 				catch (Exception ex)
 				{

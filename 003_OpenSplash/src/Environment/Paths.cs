@@ -144,7 +144,7 @@ namespace OpenSplash.Environment
 		/// </summary>
 		public static Uri RecreateTempFilePath(Guid tempFileID)
 		{
-			return new Uri(Hyena.Paths.RecreateTempFileName(TempDirectory, tempFileID));
+			return new Uri(Path.Combine(new DirectoryInfo(TempDirectory).FullName, tempFileID.ToString()));
 		}
 
 		public static Uri GetMediaFilePath(string filename)

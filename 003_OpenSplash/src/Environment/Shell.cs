@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using OpenSplash.Configuration;
-using OpenSplash.Data;
 using OpenSplash.Logging;
 using OpenSplash.Utils;
 using OpenSplash.ServiceStack;

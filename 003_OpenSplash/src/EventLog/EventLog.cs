@@ -1,4 +1,3 @@
-using OpenSplash.DataAccess.Attributes;
 using OpenSplash.Logging;
 using OpenSplash.IO;
 using OpenSplash.ServiceStack;

@@ -762,7 +762,7 @@ namespace OpenSplash.Library
 		{
 			// Replace removes every occurrence of the media path, then the leading separators.
 			// With MediaDirectory "/m", "/m/Promo/a.png" gives "Promo/a.png".
-			string urn = file.Replace(Paths.MediaDirectory, string.Empty);
+			string urn = file.Replace(OpenSplash.Environment.Paths.MediaDirectory, string.Empty);
 			urn = urn.TrimStart(new char[] { '/', '\\' });
 
 			return urn;
@@ -770,7 +770,7 @@ namespace OpenSplash.Library
 
 		private void RefreshFileManifest()
 		{
-			IEnumerable<string> designPaths = this.GetFiles(Paths.MediaDirectory);
+			IEnumerable<string> designPaths = this.GetFiles(OpenSplash.Environment.Paths.MediaDirectory);
 			Dictionary<string, IDesignFile> onDisk = new Dictionary<string, IDesignFile>();
 
 			if (designPaths.Any())

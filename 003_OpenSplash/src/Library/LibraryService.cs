@@ -10,7 +10,6 @@ using OpenSplash.ServiceStack;
 using Agatha.Common;
 using Hyena;
 using OpenSplash.Logging;
-using Elnero.Splash.Utils;
 using System.Threading;
 
 #endregion
@@ -197,12 +196,12 @@ namespace OpenSplash.Library
         /// </param>
         public static Uri DesignPath(string URN)
         {
-            return Paths.GetMediaFilePath(URN);
+            return OpenSplash.Environment.Paths.GetMediaFilePath(URN);
         }
 
         public static Uri DesignTempPath(string URN)
         {
-            return new Uri(System.IO.Path.Combine(Paths.TempDirectory, URN));
+            return new Uri(System.IO.Path.Combine(OpenSplash.Environment.Paths.TempDirectory, URN));
         }
 
         public void Dispose()

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using Agatha.Common;
-using Agatha.RequestReply;
 using Hardcodet.Scheduling;
 using OpenSplash.Addins;
 using OpenSplash.Common;
@@ -377,7 +376,7 @@ namespace OpenSplash.Network
                 if (exceptionDetail != null)
                 {
                     NetworkService.logger.Error(exceptionMessage, exceptionDetail);
-                    ServiceManager.EventLogService.WriteEntry(EventSourceID, Log.System, Level.Error, exceptionMessage, exceptionDetail);
+                    ServiceManager.EventLogService.WriteEntry(EventSourceID, OpenSplash.EventLog.Log.System, Level.Error, exceptionMessage, exceptionDetail);
                 }
             }
         }

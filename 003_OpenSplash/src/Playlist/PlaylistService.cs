@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Agatha.Common;
-using OpenSplash.Core;
 using OpenSplash.ServiceStack;
 using OpenSplash.Logging;
 using System.Reflection;

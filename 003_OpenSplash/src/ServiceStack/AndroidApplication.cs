@@ -6,7 +6,7 @@ using Android.Runtime;
 namespace OpenSplash.ServiceStack {
 
     [Application]
-    public class AndroidApplication: Application {
+    public class AndroidApplication: global::Android.App.Application {
         private static Context ctx;
         public static Context Ctx { get { return ctx; } }
 

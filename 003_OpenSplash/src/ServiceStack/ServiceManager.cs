@@ -55,7 +55,7 @@ namespace OpenSplash.ServiceStack
 		/// </summary>
 		private static void InitialiseAddins()
 		{
-			ExtensionLoader.RegisterType ("/OpenSplash/Player/PlayerManager", typeof (NativePlayerManager));
+			ExtensionLoader.RegisterType ("/OpenSplash/Player/PlayerManager", typeof (PlayerManager));
 			ExtensionLoader.RegisterType ("/OpenSplash/Download/RequestProcessor", typeof (Network.Wcf.RequestProcessorWcfAgent));
 			ExtensionLoader.RegisterType ("/OpenSplash/Services/Tasks", typeof (ConfigurationGetValueTask));
 			ExtensionLoader.RegisterType ("/OpenSplash/Services/Tasks", typeof (ConfigurationSetValueTask));

@@ -11,6 +11,6 @@ namespace OpenSplash.Tasks
 	{
 		void Initialise();
 		IEnumerable<ITaskLog> LoadTaskLogs();
-		void SaveTasks(IEnumerable<ITask> tasks);
+		void SaveTasks(IEnumerable<Objects.ITask> tasks);
 	}
 }

@@ -330,14 +330,14 @@ namespace OpenSplash.Tasks
                     this.scheduledJobs.Remove(c);
                     // Logging the cancelled instance gives it a log row, so it is not rescheduled
                     // if the same instance ID comes back in a later task list.
-                    this.WriteTaskLog(new TaskLog() { TaskInstanceID = c, Status = Status.Failure });
+                    this.WriteTaskLog(new TaskLog() { TaskInstanceID = c, Status = Status.Cancelled });
                 });
 
                 // Newly-scheduled jobs.
                 foreach (Objects.ITask task in loadedTasks)
                 {
                     // A task is scheduled only when no job for it is pending and it has no log row
-                    // yet. Any logged outcome, including Missed, Failure or Error, therefore stops
+                    // yet. Any logged outcome, including Expired, Cancelled or Failed, therefore stops
                     // it from being scheduled again.
                     if (!this.scheduledJobs.ContainsKey(task.TaskInstanceID) && this.LoadTaskLog(task.TaskInstanceID) == null)
                     {
@@ -350,7 +350,7 @@ namespace OpenSplash.Tasks
                         if (now.Subtract(task.Run).TotalHours > 72)
                         {
                             // Too old, uh-oh
-                            this.WriteTaskLog(new TaskLog() { TaskInstanceID = task.TaskInstanceID, Status = Status.Missed });
+                            this.WriteTaskLog(new TaskLog() { TaskInstanceID = task.TaskInstanceID, Status = Status.Expired });
                         }
                         else
                         {
@@ -457,7 +457,7 @@ namespace OpenSplash.Tasks
                 if (task != null)
                 {
                     // The handler is looked up by the TaskID saved from the server. An
-                    // unregistered ID is recorded as Error through the catch below.
+                    // unregistered ID is recorded as Failed through the catch below.
                     if (this.tasks.ContainsKey(task.TaskID))
                     {
                         // Parameters must be a JSON object whose values are all strings.
@@ -475,15 +475,15 @@ namespace OpenSplash.Tasks
                 else
                 {
                     // The instance was deleted from CoreTasks after it was scheduled, so it is
-                    // logged as Failure rather than run.
-                    log.Status = Status.Failure;
+                    // logged as Cancelled rather than run.
+                    log.Status = Status.Cancelled;
                 }
             }
             catch (Exception ex)
             {
-                // Every exception, whether from lookup, parsing or the handler, is logged as Error
+                // Every exception, whether from lookup, parsing or the handler, is logged as Failed
                 // with its full text. It is never rethrown into the scheduler.
-                log.Status = Status.Error;
+                log.Status = Status.Failed;
                 log.Exception = ex.ToString();
             }
 
@@ -502,7 +502,7 @@ namespace OpenSplash.Tasks
         {
             Task.ValidateTaskParameters(task, parameters);
             // Name and Key are read with the dictionary indexer, which throws KeyNotFoundException
-            // if either is absent. ExecuteTask then records that as Error.
+            // if either is absent. ExecuteTask then records that as Failed.
             return ServiceManager.ConfigurationService.GetValue(parameters["Name"], parameters["Key"]);
         }
 

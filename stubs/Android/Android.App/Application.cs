@@ -8,9 +8,12 @@ namespace Android.App
 {
 	public class Application : ContextWrapper
 	{
-		public Application() { }
+		/// <summary>The application's context: the last application created.</summary>
+		public static Context Context { get; private set; }
 
-		protected Application(IntPtr javaReference, JniHandleOwnership transfer) { }
+		public Application() { Context = this; }
+
+		protected Application(IntPtr javaReference, JniHandleOwnership transfer) : this() { }
 
 		public virtual void OnCreate() { }
 	}

@@ -1,6 +1,6 @@
 // Stand-in for Android's Context: the app's package name and its folders. The storage root is
 // read from the EXTERNAL_STORAGE environment variable (default /sdcard), as on a device, so that
-// every run can have a root of its own.
+// every run can have a root of its own. Also Java.IO.File, as far as the app uses it.
 using System;
 using System.IO;
 
@@ -14,6 +14,35 @@ namespace Android.Content
 		public virtual string PackageName { get { return HostPackageName; } }
 
 		public virtual Context ApplicationContext { get { return this; } }
+
+		public virtual Android.Content.Res.Resources Resources { get { return new Android.Content.Res.Resources(); } }
+
+		public const string WindowService = "window";
+		public const string WifiService = "wifi";
+
+		/// <summary>
+		/// The app's own files folder on external storage, created when asked for.
+		/// </summary>
+		public virtual Java.IO.File GetExternalFilesDir(string type)
+		{
+			var path = Path.Combine(AppDataDirectory, "files");
+			if (type != null)
+				path = Path.Combine(path, type);
+			Directory.CreateDirectory(path);
+			return new Java.IO.File(path);
+		}
+
+		public virtual object GetSystemService(string name)
+		{
+			switch (name) {
+			case WindowService:
+				return new Android.Views.WindowManager();
+			case WifiService:
+				return new Android.Net.Wifi.WifiManager();
+			default:
+				return null;
+			}
+		}
 
 		internal static string ExternalStorageRoot
 		{
@@ -29,5 +58,18 @@ namespace Android.Content
 
 	public class ContextWrapper : Context
 	{
+	}
+}
+
+namespace Java.IO
+{
+	public class File
+	{
+		public string AbsolutePath { get; private set; }
+
+		public File(string path)
+		{
+			AbsolutePath = System.IO.Path.GetFullPath(path);
+		}
 	}
 }

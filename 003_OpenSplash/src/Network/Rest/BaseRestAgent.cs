@@ -1,6 +1,6 @@
 using System;
 using OpenSplash.Logging;
-using Agatha.Common.WCF;
+using OpenSplash.Network.Wcf;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using Agatha.Common;
-using Agatha.Common.WCF;
+using OpenSplash.Network.Wcf;
 using System.Security.Authentication;
 using Bradevik.ServiceStack.ServiceClient.Web;
 

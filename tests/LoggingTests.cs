@@ -82,7 +82,7 @@ namespace OpenSplash.Tests
 
 		static string PreferencesFile
 		{
-			get { return "/sdcard/Android/data/Elnero.Splash/shared_prefs/Elnero.Splash_preferences"; }
+			get { return Path.Combine(Host.AppDirectory, "shared_prefs", "Elnero.Splash_preferences"); }
 		}
 
 		static Logging.Android.NetAppender NewNetAppender(string enabled, int port)

@@ -1,5 +1,4 @@
 using Agatha.Common;
-using OpenSplash.Network.Wcf;
 using OpenSplash.Addins;
 using OpenSplash.Common;
 using OpenSplash.DataAccess;

@@ -10,7 +10,7 @@ namespace OpenSplash.GUI
 	/// The shell is created only in DelayedInitialise, so calling StartShell before that fails on a
 	/// null shell.
 	/// </summary>
-	public class GUIService : IDelayedInitialiseService, IRequiredService
+	public class GUIService : IDelayedInitialiseService, IRequiredService, IDisposable
 	{		
 		#region Fields
 		private bool disposed;

@@ -38,7 +38,7 @@ namespace OpenSplash.GUI.Controls
 
 		public override MediaType SourceType
 		{
-			get { return MediaType.StillImage; }
+			get { return MediaType.Image; }
 		}
 
 		public override bool SupportsDoubleBuffering

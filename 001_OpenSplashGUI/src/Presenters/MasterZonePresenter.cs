@@ -1,11 +1,6 @@
-using OpenSplash.ConfigurationService;
-using OpenSplash.EventLogging;
 using OpenSplash.GUI.Views;
-using OpenSplash.LibraryService;
 using OpenSplash.Playlist;
-using OpenSplash.ScheduleService;
 using OpenSplash.ServiceStack;
-using OpenSplash.StatusService;
 using OpenSplash.Utils;
 using System;
 using System.Collections.Generic;
@@ -14,9 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using ExecutionState = OpenSplash.StatusService.ExecutionState;
 using OpenSplash.Management;
-using OpenSplash.LayoutService;
 using OpenSplash.Library;
 using OpenSplash.GUI.Controls;
 

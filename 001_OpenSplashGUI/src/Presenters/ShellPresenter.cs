@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using OpenSplash.GUI.Views;
-using OpenSplash.LayoutService;
 using OpenSplash.ServiceStack;
 
 namespace OpenSplash.GUI.Presenters

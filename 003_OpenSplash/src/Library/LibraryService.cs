@@ -16,7 +16,7 @@ using System.Threading;
 
 namespace OpenSplash.Library
 {
-    public class LibraryService : IInitialiseService, IRequestResponseService
+    public class LibraryService : IInitialiseService, IRequestResponseService, IDisposable
     {
         #region Constants and Fields
 

@@ -9,6 +9,12 @@ namespace OpenSplash.Management
         Regular = 0,
         Override = 1,
         Blank = 2,
-        Diagnostics = 112
+        Diagnostics = 112,
+
+        // The names the zones use for the same states: back to the loop, the named bundle, the
+        // default content.
+        HideOutput = Regular,
+        InterruptOutput = Override,
+        DefaultOutput = Blank
     }
 }

@@ -16,7 +16,7 @@ using OpenSplash.ServiceStack;
 namespace OpenSplash.Player
 {
 	public class PlayerService
-		: IRequiredService, IInitialiseService, IService, IRequestResponseService
+		: IRequiredService, IInitialiseService, IService, IRequestResponseService, IDisposable
 	{
 		#region Private Variables
 

@@ -1,5 +1,4 @@
-// Stand-in for Android's Application and Activity: plain objects whose OnCreate the host's
-// launcher calls.
+// Stand-in for Android's Application: a plain object whose OnCreate the host's launcher calls.
 using System;
 using Android.Content;
 using Android.Runtime;
@@ -16,10 +15,6 @@ namespace Android.App
 		protected Application(IntPtr javaReference, JniHandleOwnership transfer) : this() { }
 
 		public virtual void OnCreate() { }
-	}
-
-	public class Activity : ContextWrapper
-	{
 	}
 
 	[AttributeUsage(AttributeTargets.Class)]

@@ -1,6 +1,8 @@
 // Stand-in for Android's app resources. A raw resource is a file of the app's
 // Resources/raw/ folder, copied beside the program; its id is mapped back to its name through
-// the app's generated Resource.Raw class, as aapt made it.
+// the app's generated Resource.Raw class, as aapt made it. Like a runtime resource overlay on a
+// device, a folder named by the ANDROID_RESOURCE_OVERLAY environment variable may hold
+// raw/<name>.* files that replace the app's own for one run.
 using System;
 using System.IO;
 using System.Linq;
@@ -21,10 +23,11 @@ namespace Android.Content.Res
 				.FirstOrDefault();
 			if (name == null)
 				throw new NotFoundException(string.Format("Resource ID #0x{0:x}", id));
-			var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "raw");
-			var file = Directory.Exists(folder) ? Directory.GetFiles(folder, name + ".*").FirstOrDefault() : null;
+			var overlay = System.Environment.GetEnvironmentVariable("ANDROID_RESOURCE_OVERLAY");
+			var folders = new[] { overlay == null ? null : Path.Combine(overlay, "raw"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "raw") };
+			var file = folders.Where(f => f != null && Directory.Exists(f)).SelectMany(f => Directory.GetFiles(f, name + ".*")).FirstOrDefault();
 			if (file == null)
-				throw new NotFoundException(string.Format("Resource ID #0x{0:x} ({1}) has no file in {2}", id, name, folder));
+				throw new NotFoundException(string.Format("Resource ID #0x{0:x} ({1}) has no file", id, name));
 			return File.OpenRead(file);
 		}
 

@@ -1,0 +1,47 @@
+// Stand-in for Android's bitmaps: BitmapFactory really decodes the file (System.Drawing), and a
+// file that is not an image fails with an exception.
+using System;
+using System.IO;
+
+namespace Android.Graphics
+{
+	public class Bitmap : IDisposable
+	{
+		internal Bitmap(string path, int width, int height)
+		{
+			Path = path;
+			Width = width;
+			Height = height;
+		}
+
+		public string Path { get; private set; }
+		public int Width { get; private set; }
+		public int Height { get; private set; }
+
+		public void Dispose()
+		{
+		}
+
+		public override string ToString()
+		{
+			return string.Format("{0} {1}x{2}", System.IO.Path.GetFileName(Path), Width, Height);
+		}
+	}
+
+	public static class BitmapFactory
+	{
+		public static Bitmap DecodeFile(string pathName)
+		{
+			using (var stream = File.OpenRead(pathName))
+			using (var image = System.Drawing.Image.FromStream(stream))
+				return new Bitmap(pathName, image.Width, image.Height);
+		}
+	}
+
+	public enum Format
+	{
+		Unknown = 0,
+		Opaque = -1,
+		Translucent = -3
+	}
+}

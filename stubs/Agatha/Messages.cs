@@ -86,10 +86,19 @@ namespace Agatha.Common
 					assemblies.Add(assembly);
 		}
 
+		static IEnumerable<Type> Types(Assembly assembly)
+		{
+			try {
+				return assembly.GetTypes();
+			} catch (ReflectionTypeLoadException ex) {
+				return ex.Types.Where(t => t != null);
+			}
+		}
+
 		internal static IEnumerable<Type> Of(Type baseType)
 		{
 			lock (assemblies)
-				return assemblies.SelectMany(a => a.GetTypes())
+				return assemblies.SelectMany(a => Types(a))
 					.Where(t => !t.IsAbstract && !t.IsGenericTypeDefinition && t != baseType && baseType.IsAssignableFrom(t))
 					.ToList();
 		}

@@ -84,7 +84,7 @@ namespace OpenSplash.Network.Wcf
         protected virtual Uri CreateServiceAddress()
         {
             return new Uri(string.Format(
-                "{0}/{1}", endpointAddress.ToString(),
+                "{0}/{1}", endpointAddress.ToString().TrimEnd('/'),
                 ServiceEndpointName.EndsWith(".svc") ?
                     ServiceEndpointName :
                     ServiceEndpointName + ".svc"));

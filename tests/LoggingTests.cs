@@ -23,7 +23,7 @@ namespace OpenSplash.Tests
 		public void NonDebugLinesReachOverlayLogFileAndLogcat()
 		{
 			string overlay = null;
-			OnLogAppended handler = (s, e) => overlay = e.LogMessage;
+			OnLogAppended handler = (s, e) => { if (e.LogMessage.Contains(" - line 6")) overlay = overlay ?? e.LogMessage; };
 			LogManager.LogAppended += handler;
 			var stdout = Console.Out;
 			var logcat = new StringWriter();
@@ -41,14 +41,16 @@ namespace OpenSplash.Tests
 				LogManager.LogAppended -= handler;
 			}
 
+			// Other threads of the running player log too: the overlay shows the last five lines of
+			// all, oldest first, when line 6 comes.
 			var shown = overlay.Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 			Assert.Equal(5, shown.Length);
-			Assert.EndsWith(" - line 2", shown[0]);
 			Assert.EndsWith(" - line 6", shown[4]);
+			Assert.DoesNotContain(shown, l => l.EndsWith(" - line 1"));
 			Assert.DoesNotContain("debug line", overlay);
 			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", File.ReadAllText(LogFile));
-			Assert.Contains("I/splash(", logcat.ToString());
-			Assert.Contains("D/splash(", logcat.ToString());
+			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", logcat.ToString());
+			Assert.Contains("-DEBUG OpenSplash.Tests.LoggingTests - debug line", logcat.ToString());
 		}
 
 		[Fact]

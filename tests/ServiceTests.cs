@@ -1,52 +1,164 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Mono.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using OpenSplash.Configuration;
+using OpenSplash.EventLog;
+using OpenSplash.Layout;
 using OpenSplash.ServiceStack;
 using Xunit;
 
 namespace OpenSplash.Tests
 {
 	/// <summary>
-	/// The default services, started once for the process on a fresh root, as the launcher does.
+	/// The jobs of the running player's services, seen through what it stores and what the server
+	/// stand-in receives.
 	/// </summary>
-	public class Services
-	{
-		static readonly object mutex = new object();
-		static bool started;
-
-		public static void Start()
-		{
-			Host.Start();
-			lock (mutex)
-			{
-				if (started)
-					return;
-				ServiceManager.DefaultInitialise();
-				ServiceManager.Run();
-				started = true;
-			}
-		}
-	}
-
 	public class ServiceTests
 	{
 		public ServiceTests()
 		{
-			Services.Start();
+			Host.Start();
+		}
+
+		static string Server { get { return Host.ServerLog.ToString(); } }
+
+		static int Count(string text, string part)
+		{
+			int count = 0;
+			for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1))
+				count++;
+			return count;
+		}
+
+		static void WaitForCheckIns(int checkIns)
+		{
+			int seen = Count(Server, "TaskRequest from player");
+			Wait.Until(() => Count(Server, "TaskRequest from player") >= seen + checkIns, 60);
+		}
+
+		static List<string> Query(string sql)
+		{
+			using (var connection = new SqliteConnection("Data Source=" + Database.DatabaseService.DatabaseFile))
+			{
+				connection.Open();
+				using (var command = new SqliteCommand(sql, connection))
+				using (var reader = command.ExecuteReader())
+				{
+					var rows = new List<string>();
+					while (reader.Read())
+						rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
+					return rows;
+				}
+			}
 		}
 
 		[Fact]
-		public void DefaultServicesStartInOrder()
+		public void CheckInStoresWhatTheServerSendsAndSendsWhatThePlayerHas()
 		{
-			Assert.NotNull(ServiceManager.DatabaseService);
-			Assert.NotNull(ServiceManager.ConfigurationService);
-			Assert.NotNull(ServiceManager.PlayerService);
-			Assert.NotNull(ServiceManager.NetworkService);
-			Assert.NotNull(ServiceManager.DownloadService);
-			Assert.NotNull(ServiceManager.LibraryService);
-			Assert.NotNull(ServiceManager.PlaylistService);
-			Assert.NotNull(ServiceManager.TaskService);
-			Assert.NotNull(ServiceManager.ManagementService);
+			WaitForCheckIns(1);
+			foreach (var request in new[] { "PlayerRequest", "LayoutRequest", "PlaylistRequest", "LibraryRequest", "EventLogRequest", "TaskRequest" })
+				Assert.Contains(request + " from player " + ServiceManager.PlayerService.PlayerID, Server);
+
+			var zones = ServiceManager.Get<LayoutService>().GetLayout().Faces.Single().Zones.Select(z => z.ZoneID);
+			Assert.Equal(new[] { Host.ZoneA, Host.ZoneB }, zones.OrderBy(z => z));
+			Assert.Equal(new[] { "Location|Lobby" }, Query("select Name, Value from CorePlayerVariables"));
+
+			Wait.Until(() => File.Exists(Path.Combine(OpenSplash.Environment.Paths.MediaDirectory, "clip.mp4")), 30);
+			foreach (var file in new[] { "red.png", "blue.png", "clip.mp4" })
+				Assert.Equal(File.ReadAllBytes(Path.Combine(Host.ContentFolder, file)), File.ReadAllBytes(Path.Combine(OpenSplash.Environment.Paths.MediaDirectory, file)));
+		}
+
+		[Fact]
+		public void LayoutIsStoredAndAChangeIsAnnounced()
+		{
+			var layoutService = ServiceManager.Get<LayoutService>();
+			int changes = 0;
+			OnLayoutChangedHandler handler = (s, e) => changes++;
+			layoutService.OnLayoutChanged += handler;
+			try
+			{
+				Host.WriteContent(Host.Content(720));
+				Wait.Until(() => changes == 1, 30);
+				var face = layoutService.GetLayout().Faces.Single();
+				Assert.Equal(720, face.Bounds.Height);
+				Assert.Equal(960, face.Zones.Single(z => z.ZoneID == Host.ZoneB).Bounds.X);
+
+				WaitForCheckIns(2);
+				Assert.Equal(1, changes);
+			}
+			finally
+			{
+				Host.WriteContent(Host.Content(1080));
+				Wait.Until(() => changes == 2, 30);
+				layoutService.OnLayoutChanged -= handler;
+			}
+		}
+
+		[Fact]
+		public void PlaylistGivesTheZonesLoopsInOrder()
+		{
+			var playlist = ServiceManager.PlaylistService;
+			Wait.Until(() => playlist.GenerateLoop(Host.ZoneA, false).Count() == 2, 30);
+
+			Assert.Equal(new[] { Host.Id("b0", 2), Host.Id("b0", 1) }, playlist.GenerateLoop(Host.ZoneA, false).Select(s => s.Bundle.First().BundleID));
+
+			var spot = playlist.GenerateLoop(Host.ZoneC, false).Single();
+			var selector = playlist.GetDesignSelector(Host.ZoneC);
+			var designs = Enumerable.Range(0, 3).Select(i => spot.GetExecution(selector).Design.DesignID);
+			Assert.Equal(new[] { Host.Id("de", 4), Host.Id("de", 5), Host.Id("de", 4) }, designs);
+
+			Assert.Empty(playlist.GenerateLoop(Host.ZoneD, false));
+		}
+
+		[Fact]
+		public void ConfigurationValueSurvivesARestartAndUnsetKeysGiveTheNativeDefault()
+		{
+			ServiceManager.ConfigurationService.SetValue("OpenSplash.Tests", "Colour", "green");
+
+			var restarted = new ConfigurationService();
+			restarted.Initialise();
+			Assert.Equal("green", restarted.GetValue("OpenSplash.Tests", "Colour"));
+			Assert.Equal("10240", restarted.GetValue("OpenSplash.EventLog", "EventLogService.MaxEventLogUploadB"));
+			Assert.Null(restarted.GetValue("OpenSplash.Tests", "Unset"));
+			restarted.Dispose();
+		}
+
+		[Fact]
+		public void EventIsUploadedOnceAndNotAfterTheServerAcknowledgedIt()
+		{
+			var source = Guid.NewGuid();
+			var data = "test event " + source;
+			ServiceManager.EventLogService.RegisterSource(source, "OpenSplash.Tests");
+			ServiceManager.EventLogService.WriteEntry(source, Log.Application, Level.Warning, data);
+
+			Wait.Until(() => Server.Contains(data), 30);
+			WaitForCheckIns(2);
+			Assert.Equal(1, Count(Server, data));
+		}
+
+		[Fact]
+		public void ServerTasksRunAndTheirLogsComeBack()
+		{
+			Wait.Until(() => Server.Contains("task log: task " + Host.Id("7a", 1) + " status 0"), 60);
+			Assert.Equal("hello", ServiceManager.ConfigurationService.GetValue("OpenSplash.Tests", "Greeting"));
+
+			Wait.Until(() => Server.Contains("task log: task " + Host.Id("7a", 2) + " status 1"), 60);
+			Assert.Contains("Required parameter [Value] not found", Server);
+			Assert.Equal(1, Count(Server, "task log: task " + Host.Id("7a", 1)));
+		}
+
+		[Fact]
+		public void ManagementAnswersInfoAndUptime()
+		{
+			var info = JObject.Parse(Host.Manage(Host.ManagementPort, "info"));
+			Assert.Equal(0, (int)info["Status"]);
+			Assert.Contains("HardwareKey : " + ServiceManager.PlayerService.HardwareKey, (string)info["Details"]);
+
+			var uptime = JObject.Parse(Host.Manage(Host.ManagementPort, "uptime"));
+			Assert.True(double.Parse((string)uptime["Details"]) > 0);
 		}
 	}
 }

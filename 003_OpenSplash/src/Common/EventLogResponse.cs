@@ -3,7 +3,7 @@ namespace OpenSplash.Common
     using System.Runtime.Serialization;
 
     /// <summary>
-    /// Count the server reports for the event logs it accepted.
+    /// The server's acknowledgement, a time_t: the event logs logged up to it are done.
     /// </summary>
     [DataContract]
     public sealed class EventLogResponse : BaseOpenSplashResponse

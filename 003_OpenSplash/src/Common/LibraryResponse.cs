@@ -3,7 +3,7 @@ namespace OpenSplash.Common
     using System.Runtime.Serialization;
 
     /// <summary>
-    /// Count the server reports for the play logs it accepted.
+    /// The server's acknowledgement, a time_t: the play logs played before it are done.
     /// </summary>
     [DataContract]
     public sealed class LibraryResponse : BasePlayerResponse

@@ -36,8 +36,16 @@ namespace OpenSplash.Tests
 			Directory.CreateDirectory(ContentFolder);
 			foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "media")))
 				File.Copy(file, Path.Combine(ContentFolder, Path.GetFileName(file)));
+			File.WriteAllText(Path.Combine(ContentFolder, "broken.png"), "not an image");
 			WriteContent(Content(1080));
-			SplashServer.Program.Start(ServerPort, ContentFolder, TextWriter.Synchronized(ServerLog));
+			// Mono's ServiceHost.Open leaves an ambient transaction on its thread, which would hold
+			// the database writes made later on that thread: it opens on a thread of its own.
+			int port = ServerPort;
+			string folder = ContentFolder;
+			var log = TextWriter.Synchronized(ServerLog);
+			var server = new Thread(() => SplashServer.Program.Start(port, folder, log));
+			server.Start();
+			server.Join();
 
 			var overlay = WriteSettings(Path.Combine(Root, "overlay"), ManagementPort);
 			System.Environment.SetEnvironmentVariable("EXTERNAL_STORAGE", Path.Combine(Root, "player"));
@@ -72,7 +80,7 @@ namespace OpenSplash.Tests
 		}
 
 		/// <summary>
-		/// One face of two zones, A showing red then blue and B the clip; zone C, outside the
+		/// One face of two zones, A showing blue, a broken image and red, and B the clip; zone C, outside the
 		/// layout, plays one bundle of two designs, and zone D's loop has ended. Two tasks: a
 		/// value to set, and one lacking its value.
 		/// </summary>
@@ -85,14 +93,16 @@ namespace OpenSplash.Tests
 				new Zone { ZoneID = ZoneB, X = 960, Width = 960, Height = height } } });
 			foreach (var zone in new[] { ZoneA, ZoneB, ZoneC, ZoneD })
 				content.ZoneLoops.Add(new ZoneLoop { ZoneLoopID = zone, ZoneID = zone, LengthS = 10, End = zone == ZoneD ? ended : 0 });
-			content.ZoneLoopSpots.Add(Spot(1, ZoneA, 1, 2));
+			content.ZoneLoopSpots.Add(Spot(1, ZoneA, 1, 3));
 			content.ZoneLoopSpots.Add(Spot(2, ZoneA, 2, 1));
+			content.ZoneLoopSpots.Add(Spot(6, ZoneA, 6, 2));
 			content.ZoneLoopSpots.Add(Spot(3, ZoneB, 3, 1));
 			content.ZoneLoopSpots.Add(Spot(4, ZoneC, 4, 1));
 			content.ZoneLoopSpots.Add(Spot(5, ZoneD, 1, 1));
 			content.Designs.Add(Design(Red, 1, 1, "red.png"));
 			content.Designs.Add(Design(Blue, 2, 1, "blue.png"));
 			content.Designs.Add(Design(Clip, 3, 1, "clip.mp4"));
+			content.Designs.Add(Design(Id("de", 6), 6, 1, "broken.png"));
 			content.Designs.Add(Design(Id("de", 5), 4, 2, "blue.png"));
 			content.Designs.Add(Design(Id("de", 4), 4, 1, "red.png"));
 			content.PlayerVariables.Add(new PlayerVariable { PlayerVariableID = Id("0b", 1), Name = "Location", Value = "Lobby" });

@@ -85,6 +85,7 @@ namespace OpenSplash.Tests
 				var face = layoutService.GetLayout().Faces.Single();
 				Assert.Equal(720, face.Bounds.Height);
 				Assert.Equal(960, face.Zones.Single(z => z.ZoneID == Host.ZoneB).Bounds.X);
+				Wait.Until(() => ScreenTests.ZoneView(Host.ZoneB) != null && ScreenTests.ZoneView(Host.ZoneB).LayoutParameters.ToString() == "960x720+960+0", 30);
 
 				WaitForCheckIns(2);
 				Assert.Equal(1, changes);
@@ -101,9 +102,9 @@ namespace OpenSplash.Tests
 		public void PlaylistGivesTheZonesLoopsInOrder()
 		{
 			var playlist = ServiceManager.PlaylistService;
-			Wait.Until(() => playlist.GenerateLoop(Host.ZoneA, false).Count() == 2, 30);
+			Wait.Until(() => playlist.GenerateLoop(Host.ZoneA, false).Count() == 3, 30);
 
-			Assert.Equal(new[] { Host.Id("b0", 2), Host.Id("b0", 1) }, playlist.GenerateLoop(Host.ZoneA, false).Select(s => s.Bundle.First().BundleID));
+			Assert.Equal(new[] { Host.Id("b0", 2), Host.Id("b0", 6), Host.Id("b0", 1) }, playlist.GenerateLoop(Host.ZoneA, false).Select(s => s.Bundle.First().BundleID));
 
 			var spot = playlist.GenerateLoop(Host.ZoneC, false).Single();
 			var selector = playlist.GetDesignSelector(Host.ZoneC);

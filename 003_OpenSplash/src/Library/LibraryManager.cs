@@ -468,7 +468,7 @@ namespace OpenSplash.Library
 				{			
 					// Designs are matched to disk by URN only. Checksums are verified at startup
 					// and after each download, not here.
-					foreach (var item in this.manifestDesigns.Values.Except(this.manifestFiles.Values.Where(x => x != null), OpenSplash.Utils.ProjectionEqualityComparer<IDesignFile>.Create(df => df.URN)))
+					foreach (var item in this.manifestDesigns.Values.Except(this.manifestFiles.Select(x => x.Value ?? new DesignFile { URN = x.Key }), OpenSplash.Utils.ProjectionEqualityComparer<IDesignFile>.Create(df => df.URN)))
 					{
 						IFile download = new OpenSplash.Download.File(item.DesignID, LibraryService.DesignPath(item.URN),FileType.Media);
 						ServiceStack.ServiceManager.DownloadService.DownloadFile(download);

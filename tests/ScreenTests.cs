@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Android.Views;
+using Android.Widget;
+using Newtonsoft.Json.Linq;
+using OpenSplash.GUI;
+using OpenSplash.ServiceStack;
+using Xunit;
+
+namespace OpenSplash.Tests
+{
+	/// <summary>
+	/// What the player started through its launcher activity shows, read off the Android
+	/// stand-in's views.
+	/// </summary>
+	public class ScreenTests
+	{
+		public ScreenTests()
+		{
+			Host.Start();
+		}
+
+		static IEnumerable<View> Tree(View view)
+		{
+			yield return view;
+			var group = view as ViewGroup;
+			if (group != null)
+				for (int i = 0; i < group.ChildCount; i++)
+					foreach (var child in Tree(group.GetChildAt(i)))
+						yield return child;
+		}
+
+		public static GUI.android.Zone ZoneView(Guid zoneID)
+		{
+			return Tree(AndroidClient.MainActivity.ContentView).OfType<GUI.android.Zone>().FirstOrDefault(z => z.ZoneID == zoneID);
+		}
+
+		static string ShownImage(Guid zoneID)
+		{
+			var zone = ZoneView(zoneID);
+			var image = zone == null ? null : Tree(zone).OfType<ImageView>().FirstOrDefault(v => v.IsShown && v.Bitmap != null);
+			return image == null ? null : Path.GetFileName(image.Bitmap.Path);
+		}
+
+		[Fact]
+		public void ZoneShowsItsImagesInTurnSkippingOneThatDoesNotDecode()
+		{
+			Wait.Until(() => ZoneView(Host.ZoneA) != null && ZoneView(Host.ZoneB) != null, 30);
+			Assert.Equal("960x1080+0+0", ZoneView(Host.ZoneA).LayoutParameters.ToString());
+
+			var seen = new List<string>();
+			Wait.Until(() =>
+			{
+				var shown = ShownImage(Host.ZoneA);
+				if (shown != null && (seen.Count == 0 || seen.Last() != shown))
+					seen.Add(shown);
+				return seen.Count >= 3;
+			}, 60);
+			var blue = seen.IndexOf("blue.png");
+			Assert.Equal("red.png", seen[blue == seen.Count - 1 ? blue - 1 : blue + 1]);
+			Assert.DoesNotContain("broken.png", seen);
+		}
+
+		[Fact]
+		public void PlayLogsReachTheServerAndLastPlayTimeIsTheLastPlay()
+		{
+			Wait.Until(() => Host.ServerLog.ToString().Contains("play log: design " + Host.Red), 60);
+			var last = DateTime.Parse((string)JObject.Parse(Host.Manage(Host.ManagementPort, "lastplaytime"))["Details"]);
+			Assert.True(last > ApplicationContext.Started.AddSeconds(1));
+			Assert.True(last <= DateTime.Now);
+		}
+	}
+}

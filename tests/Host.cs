@@ -38,14 +38,7 @@ namespace OpenSplash.Tests
 				File.Copy(file, Path.Combine(ContentFolder, Path.GetFileName(file)));
 			File.WriteAllText(Path.Combine(ContentFolder, "broken.png"), "not an image");
 			WriteContent(Content(1080));
-			// Mono's ServiceHost.Open leaves an ambient transaction on its thread, which would hold
-			// the database writes made later on that thread: it opens on a thread of its own.
-			int port = ServerPort;
-			string folder = ContentFolder;
-			var log = TextWriter.Synchronized(ServerLog);
-			var server = new Thread(() => SplashServer.Program.Start(port, folder, log));
-			server.Start();
-			server.Join();
+			StartServer(ServerPort, ContentFolder, TextWriter.Synchronized(ServerLog));
 
 			var overlay = WriteSettings(Path.Combine(Root, "overlay"), ManagementPort);
 			System.Environment.SetEnvironmentVariable("EXTERNAL_STORAGE", Path.Combine(Root, "player"));
@@ -59,19 +52,33 @@ namespace OpenSplash.Tests
 		{
 		}
 
+		/// <summary>
+		/// Starts a server stand-in. Mono's ServiceHost.Open leaves an ambient transaction on its
+		/// thread, which would hold the database writes made later on that thread: it opens on a
+		/// thread of its own.
+		/// </summary>
+		public static void StartServer(int port, string folder, TextWriter log)
+		{
+			var server = new Thread(() => SplashServer.Program.Start(port, folder, log));
+			server.Start();
+			server.Join();
+		}
+
 		public static string AppDirectory
 		{
 			get { return Path.Combine(Root, "player", "Android", "data", "Elnero.Splash"); }
 		}
 
 		/// <summary>
-		/// The player's settings with the server, a check-in every two seconds and the management
-		/// port on this machine; written as a resource overlay folder.
+		/// The player's settings with the server, a check-in every two seconds, and the management
+		/// port and the zones' sync messages on this machine; written as a resource overlay folder.
 		/// </summary>
-		public static string WriteSettings(string folder, int managementPort)
+		public static string WriteSettings(string folder, int managementPort, int serverPort = 0, int syncPort = 16000)
 		{
 			var settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "raw", "preferences.ini"))
-				.Replace("http://127.0.0.1:8090/", string.Format("http://127.0.0.1:{0}/", ServerPort))
+				.Replace("http://127.0.0.1:8090/", string.Format("http://127.0.0.1:{0}/", serverPort == 0 ? ServerPort : serverPort))
+				.Replace("MediaSyncPort=16000", "MediaSyncPort=" + syncPort)
+				.Replace("MediaSyncBroadcastAddress=255.255.255.255", "MediaSyncBroadcastAddress=127.0.0.1")
 				.Replace("CheckInIntervalSeconds=600", "CheckInIntervalSeconds=2")
 				+ string.Format("OpenSplash.Management.IPAddress=127.0.0.1\nOpenSplash.Management.Port={0}\n", managementPort);
 			Directory.CreateDirectory(Path.Combine(folder, "raw"));
@@ -131,7 +138,7 @@ namespace OpenSplash.Tests
 			return new Guid(string.Format("{0}000000-0000-4000-8000-{1:d12}", prefix, n));
 		}
 
-		static int FreePort()
+		public static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();

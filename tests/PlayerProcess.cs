@@ -15,8 +15,9 @@ namespace OpenSplash.Tests
 	{
 		readonly Process process;
 		readonly List<string> output = new List<string>();
+		readonly List<DateTime> times = new List<DateTime>();
 
-		public PlayerProcess(string root, int managementPort)
+		public PlayerProcess(string root, int managementPort, int serverPort = 0, int syncPort = 16000)
 		{
 			Root = root;
 			ManagementPort = managementPort;
@@ -27,9 +28,9 @@ namespace OpenSplash.Tests
 				RedirectStandardInput = true
 			};
 			start.EnvironmentVariables["EXTERNAL_STORAGE"] = root;
-			start.EnvironmentVariables["ANDROID_RESOURCE_OVERLAY"] = Host.WriteSettings(Path.Combine(root, "overlay"), managementPort);
+			start.EnvironmentVariables["ANDROID_RESOURCE_OVERLAY"] = Host.WriteSettings(Path.Combine(root, "overlay"), managementPort, serverPort, syncPort);
 			process = Process.Start(start);
-			process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
+			process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); times.Add(DateTime.Now); } };
 			process.BeginOutputReadLine();
 			Wait.Until(() => Output.Any(l => l.Contains("All services are started")) || process.HasExited, 60);
 			if (process.HasExited)
@@ -42,6 +43,12 @@ namespace OpenSplash.Tests
 		public List<string> Output
 		{
 			get { lock (output) return output.ToList(); }
+		}
+
+		/// <summary>The lines printed so far with the time each came.</summary>
+		public List<KeyValuePair<DateTime, string>> TimedOutput
+		{
+			get { lock (output) return times.Zip(output, (t, l) => new KeyValuePair<DateTime, string>(t, l)).ToList(); }
 		}
 
 		public static string FilesDirectory(string root)

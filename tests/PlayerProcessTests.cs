@@ -1,8 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace OpenSplash.Tests
@@ -24,15 +23,6 @@ namespace OpenSplash.Tests
 			return Path.Combine(Host.Root, "player-" + Guid.NewGuid().ToString("N"));
 		}
 
-		static int FreePort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
 		static string PlayerIDInFile(string root)
 		{
 			return File.ReadAllLines(Path.Combine(PlayerProcess.FilesDirectory(root), "etc", "player_id"))
@@ -48,7 +38,7 @@ namespace OpenSplash.Tests
 			int port;
 			lock (ports)
 				if (!ports.TryGetValue(root, out port))
-					ports[root] = port = FreePort();
+					ports[root] = port = Host.FreePort();
 			using (var player = new PlayerProcess(root, port))
 			{
 				check(player);
@@ -128,6 +118,55 @@ namespace OpenSplash.Tests
 				Assert.Equal(playerID, StoredPlayerID(root));
 				Assert.Single(Directory.GetFiles(PlayerProcess.FilesDirectory(root)), f => Path.GetFileName(f).StartsWith("OpenSplash.db."));
 			});
+		}
+
+		/// <summary>
+		/// The images a player showed in the synchronized zone, in order, with the time each was
+		/// set; a slave sets each one when its master queues it.
+		/// </summary>
+		static List<KeyValuePair<DateTime, string>> Images(PlayerProcess player)
+		{
+			return player.TimedOutput.Where(l => l.Value.StartsWith("SCREEN ImageView#") && l.Value.Contains(" image ") && !l.Value.EndsWith(" image none"))
+				.Select(l => new KeyValuePair<DateTime, string>(l.Key, l.Value.Split(' ')[3])).ToList();
+		}
+
+		[Fact]
+		public void SlavePlaysWhatItsMasterQueuesAndFallsBackWhenTheMasterStops()
+		{
+			// A server of their own: one synchronized zone showing red, then blue.
+			var folder = Path.Combine(Host.Root, "sync-content");
+			Directory.CreateDirectory(folder);
+			foreach (var file in new[] { "red.png", "blue.png" })
+				File.Copy(Path.Combine(Host.ContentFolder, file), Path.Combine(folder, file));
+			var content = Host.Content(1080);
+			var zone = content.Faces[0].Zones[0];
+			content.Faces[0].Zones.RemoveAt(1);
+			zone.EnableSynchronization = true;
+			content.ZoneLoopSpots.RemoveAll(z => z.ZoneLoopID != zone.ZoneID || z.BundleID == Host.Id("b0", 6));
+			content.Designs.RemoveAll(d => d.BundleID != Host.Id("b0", 1) && d.BundleID != Host.Id("b0", 2));
+			content.Tasks.Clear();
+			Action write = () => File.WriteAllText(Path.Combine(folder, "content.json"), Newtonsoft.Json.JsonConvert.SerializeObject(content));
+			write();
+			int serverPort = Host.FreePort(), syncPort = Host.FreePort();
+			Host.StartServer(serverPort, folder, TextWriter.Null);
+
+			string masterRoot = NewRoot(), slaveRoot = NewRoot();
+			using (var master = new PlayerProcess(masterRoot, Host.FreePort(), serverPort, syncPort))
+			{
+				zone.SynchronizationMasterID = new Guid(PlayerIDInFile(masterRoot));
+				write();
+				using (var slave = new PlayerProcess(slaveRoot, Host.FreePort(), serverPort, syncPort))
+				{
+					Wait.Until(() => Images(slave).Count >= 4, 60);
+					foreach (var shown in Images(slave).Skip(1))
+						Assert.Contains(Images(master), m => m.Value == shown.Value && Math.Abs((m.Key - shown.Key).TotalSeconds) < 1);
+					Assert.Contains(slave.Output, l => l.Contains("Sync - Master ID match"));
+
+					Assert.Equal(0, master.Shutdown());
+					Wait.Until(() => Images(slave).Last().Value == "Default.png", 60);
+					Assert.Equal(0, slave.Shutdown());
+				}
+			}
 		}
 	}
 }

@@ -64,6 +64,34 @@ namespace OpenSplash.Tests
 		}
 
 		[Fact]
+		public void InterruptsShowABundleOrTheDefaultInEveryZoneUntilHidden()
+		{
+			Wait.Until(() => ZoneView(Host.ZoneA) != null && ZoneView(Host.ZoneB) != null, 30);
+			try
+			{
+				var reply = JObject.Parse(Host.Manage(Host.ManagementPort, "interrupt;Override;" + Host.Id("b0", 1)));
+				Assert.Equal("Executing OnZoneCommand", (string)reply["Details"]);
+				Wait.Until(() => ShownImage(Host.ZoneA) == "red.png" && ShownImage(Host.ZoneB) == "red.png", 10);
+				System.Threading.Thread.Sleep(3000);
+				Assert.Equal("red.png", ShownImage(Host.ZoneA));
+
+				Host.Manage(Host.ManagementPort, "interrupt;Blank");
+				Wait.Until(() => ShownImage(Host.ZoneA) == "Default.png" && ShownImage(Host.ZoneB) == "Default.png", 10);
+
+				Assert.Equal("", Host.Manage(Host.ManagementPort, "interrupt;Unknown"));
+				Assert.Equal("Default.png", ShownImage(Host.ZoneB));
+			}
+			finally
+			{
+				Host.Manage(Host.ManagementPort, "interrupt;Regular");
+			}
+
+			// The loops go on: the image zone shows its images again, the video zone its video.
+			Wait.Until(() => ShownImage(Host.ZoneA) == "blue.png", 30);
+			Wait.Until(() => ShownImage(Host.ZoneB) == null, 10);
+		}
+
+		[Fact]
 		public void PlayLogsReachTheServerAndLastPlayTimeIsTheLastPlay()
 		{
 			Wait.Until(() => Host.ServerLog.ToString().Contains("play log: design " + Host.Red), 60);

@@ -380,7 +380,7 @@ namespace OpenSplash.GUI.Presenters
 
             logger.Debug("Sync - Broadcasting what is playing now");
 
-            IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, this.udpPort);
+            IPEndPoint endpoint = new IPEndPoint(this.broadcastAddress, this.udpPort);
             // Message layout is "SplashPlayerBroadcast/player/command"; receivers split on "/".
             string message = string.Format("SplashPlayerBroadcast/{0}/{1}", this.PlayerID, (int)SyncSupportCommand.Execute);
 
@@ -403,7 +403,7 @@ namespace OpenSplash.GUI.Presenters
 
             logger.Debug("Sync - Broadcasting next execution playing " + execution.Design.DesignID);
 
-            IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, this.udpPort);
+            IPEndPoint endpoint = new IPEndPoint(this.broadcastAddress, this.udpPort);
             // Fields follow the order player, command, bundle, design, bundle order, sync port,
             // design group.
             string message = string.Format("SplashPlayerBroadcast/{0}/{1}/{2}/{3}/{4}/{5}/{6}", this.PlayerID, (int)SyncSupportCommand.Queue, execution.Design.BundleID, execution.Design.DesignID, execution.Design.BundleOrder, originalPort, execution.Design.DesignGroup);
@@ -422,7 +422,7 @@ namespace OpenSplash.GUI.Presenters
 
             logger.Debug("Sync - Broadcasting playlist generation");
 
-            IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, this.udpPort);
+            IPEndPoint endpoint = new IPEndPoint(this.broadcastAddress, this.udpPort);
             // The playlist argument is "&"-separated entries of bundle|design|group.
             string message = string.Format("SplashPlayerBroadcast/{0}/{1}/{2}", this.PlayerID, (int)SyncSupportCommand.GeneratePlaylist, masterPlaylist);
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using OpenSplash.GUI.Views;
@@ -108,6 +109,11 @@ namespace OpenSplash.GUI.Presenters
         /// </summary>
         protected int udpPort;
 
+        /// <summary>
+        /// Where a master sends its messages: the media sync broadcast address setting.
+        /// </summary>
+        protected IPAddress broadcastAddress;
+
         protected ZonePresenter(IView presenterView)
             : base(presenterView)
         {
@@ -115,6 +121,7 @@ namespace OpenSplash.GUI.Presenters
             playlistService = ServiceManager.PlaylistService;
             designSelector = playlistService.GetDesignSelector(View.ZoneID);
             udpPort = int.Parse(ServiceManager.ConfigurationService.GetValue("OpenSplash.Network", "NetworkService.MediaSyncPort", "16000"));
+            broadcastAddress = IPAddress.Parse(ServiceManager.ConfigurationService.GetValue("OpenSplash.Network", "NetworkService.MediaSyncBroadcastAddress", IPAddress.Broadcast.ToString()));
 
             var layout = layoutService.GetLayout();
             var zoneLayout = layout == null ? null : layout.Faces.SelectMany(f => f.Zones).FirstOrDefault(z => z.ZoneID == View.ZoneID);
@@ -172,10 +179,12 @@ namespace OpenSplash.GUI.Presenters
         }
 
         /// <summary>
-        /// A design played to its end gets its play log and its end-of-play events.
+        /// A design played to its end gets its play log and its end-of-play events; the zone
+        /// plays nothing until the next one.
         /// </summary>
         protected virtual void View_OnExecutionComplete(object sender, OnExecutionCompleteEventArgs e)
         {
+            Playing = false;
             if (e is OnExecutionErrorEventArgs || e.Execution == null)
             {
                 return;

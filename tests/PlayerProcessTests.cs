@@ -120,6 +120,16 @@ namespace OpenSplash.Tests
 			});
 		}
 
+		[Fact]
+		public void FailedCheckInIsLoggedAndRetriedAtTheNextInterval()
+		{
+			using (var player = new PlayerProcess(NewRoot(), Host.FreePort(), Host.FreePort()))
+			{
+				Wait.Until(() => player.Output.Count(l => l.StartsWith("E/") && l.Contains("checking in with the server")) >= 2, 60);
+				Assert.Equal(0, player.Shutdown());
+			}
+		}
+
 		/// <summary>
 		/// The images a player showed in the synchronized zone, in order, with the time each was
 		/// set; a slave sets each one when its master queues it.

@@ -72,6 +72,47 @@ namespace OpenSplash.Tests
 		}
 
 		[Fact]
+		public void MediaNoLongerNamedIsPurgedAndTheCheckInSucceeds()
+		{
+			var extra = Path.Combine(OpenSplash.Environment.Paths.MediaDirectory, "extra.png");
+			File.Copy(Path.Combine(Host.ContentFolder, "red.png"), Path.Combine(Host.ContentFolder, "extra.png"), true);
+			var content = Host.Content(1080);
+			content.Designs.Add(new Common.Design { DesignID = Host.Id("de", 9), BundleID = Host.Id("b0", 9), URN = "extra.png", DurationMs = 2000 });
+			Host.WriteContent(content);
+			Wait.Until(() => File.Exists(extra), 30);
+
+			var errors = new List<Exception>();
+			Network.NetworkService.OnCheckedInHandler handler = (s, e) => { if (e.HasError) lock (errors) errors.Add(e.Error); };
+			ServiceManager.NetworkService.OnCheckedIn += handler;
+			try
+			{
+				Host.WriteContent(Host.Content(1080));
+				Wait.Until(() => !File.Exists(extra), 30);
+				WaitForCheckIns(1);
+				Assert.Empty(errors);
+			}
+			finally
+			{
+				ServiceManager.NetworkService.OnCheckedIn -= handler;
+			}
+		}
+
+		[Fact]
+		public void ClockDriftIsWarnedOfOnlyOverFiveMinutes()
+		{
+			var player = (IRequestResponseService)ServiceManager.PlayerService;
+			foreach (var minutes in new[] { 4, 6 })
+				player.OnResponse(new Common.PlayerResponse
+				{
+					ServerUtc = Hyena.DateTimeUtil.ToTimeT(DateTime.UtcNow.AddMinutes(-minutes)),
+					PlayerVariables = new List<Common.PlayerVariable> { new Common.PlayerVariable { PlayerVariableID = Host.Id("0b", 1), Name = "Location", Value = "Lobby" } }
+				});
+
+			Wait.Until(() => Server.Contains("Time difference of ~[6] minute(s)"), 30);
+			Assert.DoesNotContain("Time difference of ~[4] minute(s)", Server);
+		}
+
+		[Fact]
 		public void LayoutIsStoredAndAChangeIsAnnounced()
 		{
 			var layoutService = ServiceManager.Get<LayoutService>();

@@ -35,10 +35,10 @@ namespace OpenSplash.Tests
 		{
 			int runs = 0;
 			var job = new KernelJob<int>("Test") { Data = 1 };
-			job.Run.From(DateTime.Now.AddMilliseconds(300)).Every.TimeSpan(TimeSpan.FromMilliseconds(200));
+			job.Run.From(DateTime.Now.AddMilliseconds(1000)).Every.TimeSpan(TimeSpan.FromMilliseconds(200));
 			Scheduling.Scheduler.SubmitJob(job, j => Interlocked.Add(ref runs, ((KernelJob<int>)j).Data));
 
-			Thread.Sleep(200);
+			Thread.Sleep(300);
 			Assert.Equal(0, runs);
 			Wait.Until(() => runs >= 3, 5);
 

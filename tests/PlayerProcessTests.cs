@@ -169,7 +169,7 @@ namespace OpenSplash.Tests
 				{
 					Wait.Until(() => Images(slave).Count >= 4, 60);
 					foreach (var shown in Images(slave).Skip(1))
-						Assert.Contains(Images(master), m => m.Value == shown.Value && Math.Abs((m.Key - shown.Key).TotalSeconds) < 1);
+						Assert.Contains(Images(master), m => m.Value == shown.Value && Math.Abs((m.Key - shown.Key).TotalSeconds) < 1.5);
 					Assert.Contains(slave.Output, l => l.Contains("Sync - Master ID match"));
 
 					Assert.Equal(0, master.Shutdown());

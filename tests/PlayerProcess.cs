@@ -68,6 +68,8 @@ namespace OpenSplash.Tests
 			if (!process.WaitForExit(60000))
 				throw new TimeoutException("The player did not end");
 			process.WaitForExit();
+			if (process.ExitCode != 0)
+				File.WriteAllLines(Path.Combine(Root, "player-output.txt"), Output);
 			return process.ExitCode;
 		}
 

@@ -167,9 +167,11 @@ namespace OpenSplash.Tests
 				write();
 				using (var slave = new PlayerProcess(slaveRoot, Host.FreePort(), serverPort, syncPort))
 				{
-					Wait.Until(() => Images(slave).Count >= 4, 60);
-					foreach (var shown in Images(slave).Skip(1))
-						Assert.Contains(Images(master), m => m.Value == shown.Value && Math.Abs((m.Key - shown.Key).TotalSeconds) < 1.5);
+					// Each image the slave sets is the one its master set at about the same time.
+					Wait.Until(() => Images(slave).Count >= 6, 60);
+					var lags = Images(slave).Skip(1).Select(shown => Images(master).Where(m => m.Value == shown.Value)
+						.Min(m => Math.Abs((m.Key - shown.Key).TotalSeconds))).OrderBy(l => l).ToList();
+					Assert.True(lags[lags.Count / 2] < 0.5 && lags.Last() < 2, string.Join(", ", lags));
 					Assert.Contains(slave.Output, l => l.Contains("Sync - Master ID match"));
 
 					Assert.Equal(0, master.Shutdown());

@@ -1,11 +1,13 @@
 // The host's part of the Android stand-in: a launcher that reads the app's AndroidManifest.xml
 // beside it, creates the application class and the launcher activity, calls their OnCreate, and
-// runs the UI thread (the main looper) until the activity finishes.
+// runs the UI thread (the main looper) until the activity finishes; then, as Android does, it
+// ends the app's process at once, whatever its other threads are doing.
 //   mono Mono.Android.exe [start arguments]   (in the app's output folder)
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using Android.Content;
 using Android.OS;
@@ -22,9 +24,13 @@ namespace Android.App
 			Looper.MainLooper.Loop();
 			activity.PerformDestroy();
 			Console.Out.Flush();
-			System.Environment.Exit(0);
+			Console.Error.Flush();
+			_exit(0);
 			return 0;
 		}
+
+		[DllImport("libc")]
+		static extern void _exit(int status);
 
 		/// <summary>
 		/// Creates the manifest's application and launcher activity and queues the activity's

@@ -22,7 +22,7 @@ namespace OpenSplash.Tests
 		[Fact]
 		public void NonDebugLinesReachOverlayLogFileAndLogcat()
 		{
-			string overlay = null;
+			string overlay = null, onScreen = null;
 			OnLogAppended handler = (s, e) => { if (e.LogMessage.Contains(" - line 6")) overlay = overlay ?? e.LogMessage; };
 			LogManager.LogAppended += handler;
 			var stdout = Console.Out;
@@ -34,6 +34,12 @@ namespace OpenSplash.Tests
 				logger.Debug("debug line");
 				for (int i = 1; i <= 6; i++)
 					logger.InfoFormat("line {0}", i);
+				// The overlay view, on top of the faces, shows line 6 once the UI thread has run what
+				// was posted before this.
+				var root = (Android.Views.ViewGroup)GUI.AndroidClient.MainActivity.ContentView;
+				var read = new ManualResetEvent(false);
+				GUI.AndroidClient.MainActivity.RunOnUiThread(() => { onScreen = ((Android.Widget.TextView)root.GetChildAt(root.ChildCount - 1)).Text; read.Set(); });
+				read.WaitOne(10000);
 			}
 			finally
 			{
@@ -48,6 +54,7 @@ namespace OpenSplash.Tests
 			Assert.EndsWith(" - line 6", shown[4]);
 			Assert.DoesNotContain(shown, l => l.EndsWith(" - line 1"));
 			Assert.DoesNotContain("debug line", overlay);
+			Assert.Contains(" - line 6", onScreen);
 			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", File.ReadAllText(LogFile));
 			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", logcat.ToString());
 			Assert.Contains("-DEBUG OpenSplash.Tests.LoggingTests - debug line", logcat.ToString());

@@ -6,17 +6,20 @@ using Android.Widget;
 using OpenSplash.GUI.Presenters;
 using OpenSplash.GUI.Views;
 using OpenSplash.Layout;
+using OpenSplash.Logging;
 
 namespace OpenSplash.GUI.android
 {
 	/// <summary>
-	/// The screen: the activity's content, holding one view per face of the layout.
+	/// The screen: the activity's content, holding one view per face of the layout and, above
+	/// them, the log overlay with the last lines of LogManager.LogAppended.
 	/// </summary>
 	public class Shell : IShell
 	{
 		#region Fields
 		private readonly Activity activity;
 		private readonly FrameLayout root;
+		private readonly TextView logOverlay;
 		private readonly List<Views.IFace> faces = new List<Views.IFace>();
 		private bool disposed;
 		#endregion Fields
@@ -32,6 +35,9 @@ namespace OpenSplash.GUI.android
 		{
 			this.activity = activity;
 			root = new FrameLayout(activity) { Tag = "shell" };
+			logOverlay = new TextView(activity) { Tag = "log overlay" };
+			root.AddView(logOverlay);
+			LogManager.LogAppended += ShowLog;
 			activity.SetContentView(root);
 			Presenter = new ShellPresenter(this);
 		}
@@ -66,6 +72,7 @@ namespace OpenSplash.GUI.android
 			lock (faces)
 				faces.Add(face);
 			root.AddView(face);
+			logOverlay.BringToFront();
 		}
 
 		public void DestroyFace(Views.IFace face)
@@ -94,8 +101,17 @@ namespace OpenSplash.GUI.android
 			if (disposed)
 				return;
 			Stop();
+			LogManager.LogAppended -= ShowLog;
 			Presenter.Dispose();
 			disposed = true;
+		}
+
+		/// <summary>
+		/// Raised on the thread that logged: the overlay's text is replaced on the UI thread.
+		/// </summary>
+		private void ShowLog(object sender, LogAppendedEventArgs e)
+		{
+			activity.RunOnUiThread(() => logOverlay.Text = e.LogMessage);
 		}
 		#endregion Methods
 	}

@@ -1,5 +1,5 @@
-// Stand-in for Android's FrameLayout and ImageView: an ImageView keeps the bitmap it shows and
-// prints each change of it.
+// Stand-in for Android's FrameLayout, ImageView and TextView: an ImageView keeps the bitmap it
+// shows and a TextView its text, and each prints every change of it.
 using System;
 using Android.Content;
 using Android.Graphics;
@@ -45,6 +45,25 @@ namespace Android.Widget
 			Center,
 			FitXy,
 			FitCenter
+		}
+	}
+
+	public class TextView : View
+	{
+		string text;
+
+		public TextView(Context context) : base(context) { }
+
+		/// <summary>Printed on one line, its lines joined by " | ".</summary>
+		public string Text
+		{
+			get { return text; }
+			set {
+				if (text == value)
+					return;
+				text = value;
+				Screen.Print(this, "text " + string.Join(" | ", (value ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)));
+			}
 		}
 	}
 }

@@ -58,6 +58,7 @@ namespace OpenSplash.Tests
 					seen.Add(shown);
 				return seen.Count >= 3;
 			}, 60);
+			Assert.Contains("blue.png", seen);
 			var blue = seen.IndexOf("blue.png");
 			Assert.Equal("red.png", seen[blue == seen.Count - 1 ? blue - 1 : blue + 1]);
 			Assert.DoesNotContain("broken.png", seen);

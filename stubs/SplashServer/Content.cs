@@ -1,7 +1,8 @@
 // Stand-in for the content-management server: its content folder. The folder holds the media
 // files and content.json, the description of what the server sends, written in the player's own
 // wire types: Faces (with their Zones), ZoneLoops, ZoneLoopSpots, Designs (URN = a media file of
-// the folder), DesignAdditionalFiles (Name = a file of the folder), PlayerVariables and Tasks.
+// the folder), DesignAdditionalFiles (Name = a file of the folder), DesignEvents,
+// DesignContentCategories, PlayerVariables and Tasks.
 // The description is read anew for each request, so an edit applies at the next check-in.
 // Checksums are the files' real MD5s; a Start or End of 0 means from yesterday or for a year; a
 // task's Run of 0 means now.
@@ -22,6 +23,8 @@ namespace SplashServer
 		public List<ZoneLoopSpot> ZoneLoopSpots = new List<ZoneLoopSpot>();
 		public List<Design> Designs = new List<Design>();
 		public List<DesignAdditionalFile> DesignAdditionalFiles = new List<DesignAdditionalFile>();
+		public List<DesignEvent> DesignEvents = new List<DesignEvent>();
+		public List<DesignContentCategory> DesignContentCategories = new List<DesignContentCategory>();
 		public List<PlayerVariable> PlayerVariables = new List<PlayerVariable>();
 		public List<OpenSplash.Common.Task> Tasks = new List<OpenSplash.Common.Task>();
 	}

@@ -61,8 +61,8 @@ namespace SplashServer
 					ZoneLoopSpots = description.ZoneLoopSpots,
 					Designs = description.Designs,
 					DesignAdditionalFiles = description.DesignAdditionalFiles,
-					DesignEvents = new System.Collections.Generic.List<DesignEvent>(),
-					DesignContentCategories = new System.Collections.Generic.List<DesignContentCategory>()
+					DesignEvents = description.DesignEvents,
+					DesignContentCategories = description.DesignContentCategories
 				};
 			}
 			if (request is LibraryRequest) {

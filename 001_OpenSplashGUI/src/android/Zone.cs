@@ -255,10 +255,17 @@ namespace OpenSplash.GUI.android
 				OnExecutionComplete(this, e);
 		}
 
+		/// <summary>
+		/// A failed decode leaves the element's timer with the execution before it, so the failed
+		/// one is the execution that the zone shows on that element; none when it shows none there.
+		/// </summary>
 		private void Element_OnExecutionError(object sender, OnExecutionErrorEventArgs e)
 		{
+			Queued failed;
+			lock (mutex)
+				failed = new[] { current, interrupt }.FirstOrDefault(q => q != null && q.Element.Timer == sender);
 			if (OnExecutionError != null)
-				OnExecutionError(this, e);
+				OnExecutionError(this, new OnExecutionErrorEventArgs(failed == null ? null : failed.Execution, e.Error));
 		}
 
 		/// <summary>

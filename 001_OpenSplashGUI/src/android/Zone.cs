@@ -263,7 +263,9 @@ namespace OpenSplash.GUI.android
 		{
 			Queued failed;
 			lock (mutex)
+			{
 				failed = new[] { current, interrupt }.FirstOrDefault(q => q != null && q.Element.Timer == sender);
+			}
 			if (OnExecutionError != null)
 				OnExecutionError(this, new OnExecutionErrorEventArgs(failed == null ? null : failed.Execution, e.Error));
 		}

@@ -94,6 +94,44 @@ namespace OpenSplash.Tests
 			});
 		}
 
+		/// <summary>A database of the player's own kind on a file of its own.</summary>
+		class FileDalc : DataAccess.SqliteDalc
+		{
+			public static string File;
+
+			protected override DataAccess.ConnectionStringSettings Settings
+			{
+				get { return new DataAccess.ConnectionStringSettings("Test", "Data Source=" + File + ";", "Mono.Data.Sqlite"); }
+			}
+		}
+
+		[Fact]
+		public void MigrationsKeepContentCategoriesAndDropDesignsWithoutABundle()
+		{
+			FileDalc.File = Path.Combine(Host.Root, "migrated-" + Guid.NewGuid().ToString("N") + ".db");
+			using (var dalc = new FileDalc())
+			{
+				var migrator = new Database.DatabaseMigrator(dalc);
+				Action<string> run = name => typeof(Database.DatabaseMigrator).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(migrator, null);
+				run("CreateSchemaAndInitialise");
+				for (int version = 1; version <= 22; version++)
+				{
+					if (version == 14)
+					{
+						dalc.Execute("insert into CoreDesigns ( DesignID, BundleID, URN, Checksum ) values ( x'01', null, 'loose.png', '' )");
+						dalc.Execute("insert into CoreDesigns ( DesignID, BundleID, URN, Checksum ) values ( x'02', x'b0', 'red.png', '' )");
+					}
+					run("MigrateVersion" + version);
+				}
+				dalc.Execute("update CoreDesigns set ContentCategoryID = x'cc'");
+				dalc.Execute("update CoreMetadata set Value = '22' where Property = 'Database.SchemaVersion'");
+				migrator.Migrate();
+
+				Assert.Equal("red.png", dalc.Query<string>("select group_concat(URN) from CoreDesigns"));
+				Assert.Equal("02CC", dalc.Query<string>("select group_concat(hex(DesignID) || hex(ContentCategoryID)) from CoreDesignContentCategories"));
+			}
+		}
+
 		[Fact]
 		public void DamagedDatabaseIsRebuiltFromItsJournal()
 		{

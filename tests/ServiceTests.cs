@@ -202,5 +202,29 @@ namespace OpenSplash.Tests
 			var uptime = JObject.Parse(Host.Manage(Host.ManagementPort, "uptime"));
 			Assert.True(double.Parse((string)uptime["Details"]) > 0);
 		}
+
+		[Fact]
+		public void ManagementWithCredentialsRefusesCommandsWithoutThemAndStartsOnceItsPortIsFree()
+		{
+			var server = new Management.ManagementServer(System.Net.AuthenticationSchemes.Basic, "admin", "s3cret");
+			var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			taken.Start();
+			int port = ((System.Net.IPEndPoint)taken.LocalEndpoint).Port;
+			server.Start("127.0.0.1", port);
+			taken.Stop();
+			server.Start("127.0.0.1", port);
+			try
+			{
+				Assert.Equal(1, (int)JObject.Parse(Host.Manage(port, "uptime"))["Status"]);
+				Assert.Equal(1, (int)JObject.Parse(Host.Manage(port, "admin:wrong;uptime"))["Status"]);
+				var uptime = JObject.Parse(Host.Manage(port, "admin:s3cret;uptime"));
+				Assert.Equal(0, (int)uptime["Status"]);
+				Assert.True(double.Parse((string)uptime["Details"]) > 0);
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
 	}
 }

@@ -774,7 +774,9 @@ namespace OpenSplash.DataAccess
             }
             catch
             {
+                // As with Execute, the batch is rolled back and the caller sees the failure.
                 RollbackTransaction(transaction);
+                throw;
             }
         }
 
@@ -794,7 +796,7 @@ namespace OpenSplash.DataAccess
             {
                 OpenConnection();
 
-                using (IDbCommand command = CreateCommand(commandText, CommandType.Text))
+                using (IDbCommand command = CreateCommand(commandText, CommandType.Text, txn))
                 {
                     // create all parameters in the query using each property that's not null
                     // this is a trade-off for a little startup cost for better performance overall
@@ -953,7 +955,7 @@ namespace OpenSplash.DataAccess
             int rowsAffected = 0;
             OpenConnection();
             
-            using (IDbCommand command = CreateCommand())
+            using (IDbCommand command = CreateCommand(String.Empty, CommandType.Text, txn))
             {
                 foreach (string commandText in commands)
                 {
@@ -1053,7 +1055,7 @@ namespace OpenSplash.DataAccess
                     return null;
                 }
 
-                return (double?)((float?)value).Value;
+                return (double?)Convert.ToDouble(value);
             }
             else if (type.IsEnum)
             {

@@ -523,9 +523,9 @@ namespace OpenSplash.Database
                     primary key ( DesignID, BundleID )
                 );");
 
-			// Any row with a null BundleID fails the new not-null constraint here, which aborts
-			// this step.
-			dalc.Execute("insert into CoreDesigns select * from TmpCoreDesigns;");
+			// A row with a null BundleID has no place under the new key and is not copied; the
+			// server sends its design again at the next check-in.
+			dalc.Execute("insert into CoreDesigns select * from TmpCoreDesigns where BundleID is not null;");
 			dalc.Execute("drop table TmpCoreDesigns;");
 
 			return true;
@@ -607,10 +607,10 @@ namespace OpenSplash.Database
                     ActionCode varchar not null,
                     Params varchar null,
                     primary key ( DesignEventID ),
-                    foreign key ( DesignID ) references CoreDesignEvents ( DesignID )
+                    foreign key ( DesignID ) references CoreDesigns ( DesignID )
                 );");
 
-			dalc.Execute("create index IX_CoreDesignEvents_CoreDesigns on CoreDesigns ( DesignID );");
+			dalc.Execute("create index IX_CoreDesignEvents_CoreDesigns on CoreDesignEvents ( DesignID );");
 			return true;
 		}
 
@@ -665,8 +665,10 @@ namespace OpenSplash.Database
                     primary key ( DesignID, BundleID )
                 );");
 			dalc.Execute("insert into TmpCoreDesigns select * from CoreDesigns;");
-			// The index on CoreDesigns is dropped with the old table and recreated after the copy,
-			// so the rebuilt table keeps it under the same name.
+			// Each design's category moves into the new table, once per design, under a new ID.
+			dalc.Execute("insert into CoreDesignContentCategories ( DesignContentCategoryID, DesignID, ContentCategoryID ) select randomblob(16), DesignID, ContentCategoryID from ( select distinct DesignID, ContentCategoryID from TmpCoreDesigns where ContentCategoryID is not null );");
+			// The index is dropped and created again after the copy, on CoreDesignEvents, whichever
+			// table the database had it on.
 			dalc.Execute("drop index IX_CoreDesignEvents_CoreDesigns");
 			dalc.Execute("drop table CoreDesigns;");
 			dalc.Execute(@"
@@ -699,7 +701,7 @@ namespace OpenSplash.Database
 			// so select * would no longer match.
 			dalc.Execute("insert into CoreDesigns select DesignID, BundleID, BundleOrder, URN, DurationMs, Checksum, Locked, LockedBy, PlayToEnd, Volume, Stretch, Width, Height, TriggeredByBundleID, EnableExternalAdditionalFiles, ExternalAdditionalFilesFolderName, DisableTransitions, ValidFromUtc, ValidUntilUtc, Saturation, DesignGroup, DoNotPlay from TmpCoreDesigns;");
 			dalc.Execute("drop table TmpCoreDesigns;");
-			dalc.Execute("create index IX_CoreDesignEvents_CoreDesigns on CoreDesigns ( DesignID );");
+			dalc.Execute("create index IX_CoreDesignEvents_CoreDesigns on CoreDesignEvents ( DesignID );");
 
 			return true;
 		}

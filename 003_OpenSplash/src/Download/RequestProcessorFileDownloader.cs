@@ -175,7 +175,7 @@ namespace OpenSplash.Download
 						// Waits in one-second steps until the shared limiter grants a slot or Stop
 						// is called, so a stop is noticed within about a second.
 						while (!FileDownloadLimiter.TryProcess(1) && !this.stopped)
-						{ new System.Threading.ManualResetEvent(false).WaitOne(TimeSpan.FromSeconds(1), false); }
+						{ System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1)); }
 
 						if (!this.stopped)
 						{
@@ -268,6 +268,7 @@ namespace OpenSplash.Download
 				// Cleared on every exit path, including the early return, so Start could be called
 				// again were the download still not started.
 				this.busy = false;
+				dalc.Dispose();
 			}
 		}
 

@@ -53,12 +53,12 @@ namespace OpenSplash.Environment
                 outputReader = process.StandardOutput;
                 errorReader = process.StandardError;
 
-                // Both streams are read only after exit, so a child that fills a pipe buffer
-                // before exiting can block here indefinitely.
-                process.WaitForExit();
-
+                // Both streams are read while the child runs, so neither pipe fills and blocks it.
+                var errorRead = errorReader.ReadToEndAsync();
                 output = outputReader.ReadToEnd();
-                error = errorReader.ReadToEnd();
+                error = errorRead.Result;
+
+                process.WaitForExit();
             }
 
             finally

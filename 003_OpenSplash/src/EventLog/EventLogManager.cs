@@ -35,7 +35,7 @@ namespace OpenSplash.EventLog
 			{
 				lock (mutex)
 				{
-					return sources.Values;
+					return sources.Values.ToList();
 				}
 			}
 		}
@@ -107,8 +107,11 @@ namespace OpenSplash.EventLog
 		public void WriteEntry( IEventLog log )
 		{
 			// Unknown sources are rejected before anything reaches the database.
-			if (!sources.ContainsKey (log.SourceID))
-				throw new InvalidOperationException ("Unrecognised event source. Register event sources before attempting to write to the event log.");
+			lock (mutex)
+			{
+				if (!sources.ContainsKey (log.SourceID))
+					throw new InvalidOperationException ("Unrecognised event source. Register event sources before attempting to write to the event log.");
+			}
 
 			try
 			{
@@ -160,12 +163,12 @@ namespace OpenSplash.EventLog
 				                                    },
 				                                    EventSourceDataObject.GenerateParameters,
 				                                    EventSourceDataObject.FillParameters);	
-			}
 
-			if (sources.ContainsKey (source.SourceID))
-				sources [source.SourceID] = source;
-			else
-			sources.Add( source.SourceID, source );
+				if (sources.ContainsKey (source.SourceID))
+					sources [source.SourceID] = source;
+				else
+					sources.Add( source.SourceID, source );
+			}
 		}
 
 		/// <summary>

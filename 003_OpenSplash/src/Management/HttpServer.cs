@@ -60,8 +60,11 @@ namespace OpenSplash.Management
                 listener.Start();
                 listener.BeginAcceptTcpClient(HandleAsyncConnection, listener);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Not started, so a later Start tries again.
+                IsStarted = false;
+                logger.Error(string.Format("Failed to start TCP listener on {0}:{1}", ipAddress, port), ex);
             }
         }
 

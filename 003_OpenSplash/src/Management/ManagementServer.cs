@@ -8,6 +8,7 @@ using OpenSplash.ServiceStack;
 using OpenSplash.Logging;
 using System.IO;
 using System.Threading;
+using System.Linq;
 
 #endregion
 
@@ -76,6 +77,19 @@ namespace OpenSplash.Management
             var requestStatus = new ManagementRequestStatus { Status = ManagementRequestStatus.RequestStatus.Success };
 
             string[] requests = request.Split(';');
+
+            // Under any scheme but Anonymous, the command comes after the credentials, as
+            // "username:password;command".
+            if (Authentication != AuthenticationSchemes.Anonymous)
+            {
+                if (requests[0] != Username + ":" + Password)
+                {
+                    logger.Warn("Management request was unauthorized!");
+                    return JsonConvert.SerializeObject(new ManagementRequestStatus { Status = ManagementRequestStatus.RequestStatus.Error, Details = "401 Unauthorized" });
+                }
+
+                requests = requests.Skip(1).ToArray();
+            }
 
             if (requests.Length == 0)
             {

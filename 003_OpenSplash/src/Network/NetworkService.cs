@@ -46,6 +46,7 @@ namespace OpenSplash.Network
         /// and is reset only in CheckInSync.
         /// </summary>
         private bool busy;
+        private readonly object busyMutex = new object();
         private bool disposed;
         private int busyInARow;
 
@@ -151,7 +152,7 @@ namespace OpenSplash.Network
             }
             catch (Exception e)
             {
-                throw new PrepareRequestException(
+                throw new DispatchResponseException(
                         message: "Error dispatching response",
                         innerException: e,
                         type: RequestResponseType.Core,
@@ -328,6 +329,7 @@ namespace OpenSplash.Network
             }
             catch (RequestResponseException e)
             {
+                exceptionMessage = "A request/response caused an error checking in with the server. Check the inner exception. Busy state: " + busy;
                 if (e.Type == RequestResponseType.Extension)
                 {
                     // An extension failure retries with a Core check-in, which skips extensions.
@@ -342,7 +344,6 @@ namespace OpenSplash.Network
                     exceptionMessage = "An extension caused an error checking in with the server. Check the inner exception. Busy state: " + busy;
                 }
 
-                exceptionMessage = "A request/response caused an error checking in with the server. Check the inner exception. Busy state: " + busy;
                 exceptionDetail = e;
             }
             catch (CommunicationException e)
@@ -398,16 +399,19 @@ namespace OpenSplash.Network
         /// <param name="type">The <see cref="CheckInType"/>.</param>
         public void CheckIn(CheckInType type)
         {
-            // Some validation/preparation
-            if (this.Busy)
+            // Some validation/preparation. The check and the set are one step under busyMutex.
+            lock (this.busyMutex)
             {
-                this.busyInARow++;
-                throw new InvalidOperationException("NetworkService is currently busy at CheckIn. Number of Busy errors since last checkin: " + this.busyInARow);
+                if (this.Busy)
+                {
+                    this.busyInARow++;
+                    throw new InvalidOperationException("NetworkService is currently busy at CheckIn. Number of Busy errors since last checkin: " + this.busyInARow);
+                }
+                // busy is set on the caller's thread before the worker starts, so an immediate second
+                // call is rejected. The worker clears it in CheckInInternal, and the result arrives
+                // through OnCheckedIn.
+                this.busy = true;
             }
-            // busy is set on the caller's thread before the worker starts, so an immediate second
-            // call is rejected. The worker clears it in CheckInInternal, and the result arrives
-            // through OnCheckedIn.
-            this.busy = true;
 
             Thread thread = new Thread(new ParameterizedThreadStart((ts) =>
             {
@@ -430,12 +434,15 @@ namespace OpenSplash.Network
         /// </summary>
         public void CheckInSync(CheckInType type)
         {
-            if (this.Busy)
+            lock (this.busyMutex)
             {
-                this.busyInARow++;
-                throw new InvalidOperationException("NetworkService is currently busy at CheckInSync. Number of Busy errors since last checkin: " + this.busyInARow);
+                if (this.Busy)
+                {
+                    this.busyInARow++;
+                    throw new InvalidOperationException("NetworkService is currently busy at CheckInSync. Number of Busy errors since last checkin: " + this.busyInARow);
+                }
+                this.busy = true;
             }
-            this.busy = true;
             // This is the only place where the rejected-call count is reset.
             this.busyInARow = 0;
 
@@ -447,15 +454,18 @@ namespace OpenSplash.Network
         /// </summary>
         public Response SendRequest(Request request)
         {
-            if (this.Busy)
+            lock (this.busyMutex)
             {
-                this.busyInARow++;
-                throw new InvalidOperationException("NetworkService is currently busy at SendRequest. Number of Busy errors since last checkin: " + this.busyInARow);
+                if (this.Busy)
+                {
+                    this.busyInARow++;
+                    throw new InvalidOperationException("NetworkService is currently busy at SendRequest. Number of Busy errors since last checkin: " + this.busyInARow);
+                }
+                this.busy = true;
             }
 
             try
             {
-                this.busy = true;
                 // SendRequest shares the requestDispatcher field with check-ins, which is why the
                 // busy check is required.
                 using (this.requestDispatcher = new SynchronousRequestDispatcher(this.requestProcessor))

@@ -224,7 +224,16 @@ namespace OpenSplash.Player
 				playerDataObject.PlayerID = this.GetPlayerIDFromDumpIDInfo();
 				playerDataObject.HardwareKey = this.GetHardwareKeyFromDumpIDInfo();
 				
-				playerDataObject.PrimaryMacAddress = NetworkInfoManager.Instance.GetPrimaryMacAddress();
+				try
+				{
+					playerDataObject.PrimaryMacAddress = NetworkInfoManager.Instance.GetPrimaryMacAddress();
+				}
+				catch (NotSupportedException ex)
+				{
+					// No interface of the kind the manager reads: the player is kept without one.
+					logger.Warn("No primary MAC address", ex);
+					playerDataObject.PrimaryMacAddress = string.Empty;
+				}
 								
 				playerDataObject.LastCheckInUtc = null;
 

@@ -320,7 +320,10 @@ namespace OpenSplash.ServiceStack
 			T service = Get(type.Name) as T;
 
 			if ((service == null) && (typeof(IRegisterOnDemandService).IsAssignableFrom(type))) {
-				return RegisterService(type) as T;
+				// Looked up again under the lock, so two callers create one instance.
+				lock (mutex) {
+					return (Get(type.Name) as T) ?? (RegisterService(type) as T);
+				}
 			}
 			else {
 				return service;

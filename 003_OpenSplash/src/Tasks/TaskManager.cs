@@ -100,8 +100,8 @@ namespace OpenSplash.Tasks
             // Refresh every time we check in with the checkin thread.
             ServiceManager.NetworkService.OnCheckedIn += delegate(object s, CheckedInEventArgs a)
             {
-                // Rescheduling is skipped when the check-in reported an error.
-                if (!a.HasError)
+                // Rescheduling is skipped when the check-in reported an error, and once disposed.
+                if (!a.HasError && !this.disposed)
                 {
                     this.Refresh();
                 }

@@ -54,7 +54,7 @@ namespace OpenSplash.Network.Wcf
             {
                 channel = this.GetChannel();
 
-                channel.Process(requests);
+                channel.ProcessOneWayRequests(requests);
             }
             finally
             {

@@ -29,6 +29,7 @@ namespace Bradevik.ServiceStack.ServiceClient.Web
             var webReq = WebRequest.Create(url);
 
             webReq.Headers.Add("Accept-Encoding", "gzip,deflate");
+            ((HttpWebRequest)webReq).AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
             try
             {

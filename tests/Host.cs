@@ -37,6 +37,7 @@ namespace OpenSplash.Tests
 			foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "media")))
 				File.Copy(file, Path.Combine(ContentFolder, Path.GetFileName(file)));
 			File.WriteAllText(Path.Combine(ContentFolder, "broken.png"), "not an image");
+			File.WriteAllText(Path.Combine(ContentFolder, "broken.mp4"), "not a video");
 			WriteContent(Content(1080));
 			StartServer(ServerPort, ContentFolder, TextWriter.Synchronized(ServerLog));
 
@@ -87,7 +88,7 @@ namespace OpenSplash.Tests
 		}
 
 		/// <summary>
-		/// One face of two zones, A showing blue, a broken image and red, and B the clip; zone C, outside the
+		/// One face of two zones, A showing blue, a broken image and red, and B the clip and a broken video; zone C, outside the
 		/// layout, plays one bundle of two designs, and zone D's loop has ended. Two tasks: a
 		/// value to set, and one lacking its value.
 		/// </summary>
@@ -104,12 +105,14 @@ namespace OpenSplash.Tests
 			content.ZoneLoopSpots.Add(Spot(2, ZoneA, 2, 1));
 			content.ZoneLoopSpots.Add(Spot(6, ZoneA, 6, 2));
 			content.ZoneLoopSpots.Add(Spot(3, ZoneB, 3, 1));
+			content.ZoneLoopSpots.Add(Spot(7, ZoneB, 7, 2));
 			content.ZoneLoopSpots.Add(Spot(4, ZoneC, 4, 1));
 			content.ZoneLoopSpots.Add(Spot(5, ZoneD, 1, 1));
 			content.Designs.Add(Design(Red, 1, 1, "red.png"));
 			content.Designs.Add(Design(Blue, 2, 1, "blue.png"));
 			content.Designs.Add(Design(Clip, 3, 1, "clip.mp4"));
 			content.Designs.Add(Design(Id("de", 6), 6, 1, "broken.png"));
+			content.Designs.Add(Design(Id("de", 7), 7, 1, "broken.mp4"));
 			content.Designs.Add(Design(Id("de", 5), 4, 2, "blue.png"));
 			content.Designs.Add(Design(Id("de", 4), 4, 1, "red.png"));
 			content.PlayerVariables.Add(new PlayerVariable { PlayerVariableID = Id("0b", 1), Name = "Location", Value = "Lobby" });

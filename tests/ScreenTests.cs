@@ -45,14 +45,17 @@ namespace OpenSplash.Tests
 		}
 
 		[Fact]
-		public void ZoneShowsItsImagesInTurnSkippingOneThatDoesNotDecode()
+		public void ZonesShowTheirDesignsInTurnSkippingOnesThatDoNotDecodeOrPrepare()
 		{
+			int clips = ServiceTests.Count(Host.ServerLog.ToString(), "play log: design " + Host.Clip);
 			Wait.Until(() => ZoneView(Host.ZoneA) != null && ZoneView(Host.ZoneB) != null, 30);
 			Assert.Equal("960x1080+0+0", ZoneView(Host.ZoneA).LayoutParameters.ToString());
 
 			var seen = new List<string>();
+			bool blank = false;
 			Wait.Until(() =>
 			{
+				blank |= Tree(ZoneView(Host.ZoneA)).OfType<ImageView>().Any(v => v.IsShown && v.Bitmap == null);
 				var shown = ShownImage(Host.ZoneA);
 				if (shown != null && (seen.Count == 0 || seen.Last() != shown))
 					seen.Add(shown);
@@ -62,7 +65,12 @@ namespace OpenSplash.Tests
 			var blue = seen.IndexOf("blue.png");
 			Assert.Equal("red.png", seen[blue == seen.Count - 1 ? blue - 1 : blue + 1]);
 			Assert.DoesNotContain("broken.png", seen);
+			Assert.False(blank);
+
+			// The video zone plays its clip again after the video that does not prepare.
+			Wait.Until(() => ServiceTests.Count(Host.ServerLog.ToString(), "play log: design " + Host.Clip) >= clips + 2, 60);
 		}
+
 
 		[Fact]
 		public void InterruptsShowABundleOrTheDefaultInEveryZoneUntilHidden()
@@ -90,6 +98,32 @@ namespace OpenSplash.Tests
 			// The loops go on: the image zone shows its images again, the video zone its video.
 			Wait.Until(() => ShownImage(Host.ZoneA) == "blue.png", 30);
 			Wait.Until(() => ShownImage(Host.ZoneB) == null, 10);
+		}
+
+		[Fact]
+		public void StoppedShellFollowsNoLayoutChangeUntilStartedAgain()
+		{
+			Wait.Until(() => ZoneView(Host.ZoneA) != null, 30);
+			var shell = (GUI.android.Shell)typeof(GUIService).GetField("shell", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ServiceManager.Get<GUIService>());
+			var layoutService = ServiceManager.Get<Layout.LayoutService>();
+			int changes = 0;
+			Layout.OnLayoutChangedHandler handler = (s, e) => changes++;
+			shell.Stop();
+			layoutService.OnLayoutChanged += handler;
+			try
+			{
+				Host.WriteContent(Host.Content(720));
+				Wait.Until(() => changes == 1, 30);
+				Assert.Null(ZoneView(Host.ZoneA));
+			}
+			finally
+			{
+				Host.WriteContent(Host.Content(1080));
+				Wait.Until(() => changes == 2, 30);
+				layoutService.OnLayoutChanged -= handler;
+				shell.Start();
+			}
+			Assert.Equal("960x1080+0+0", ZoneView(Host.ZoneA).LayoutParameters.ToString());
 		}
 
 		[Fact]

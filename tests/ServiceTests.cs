@@ -25,7 +25,7 @@ namespace OpenSplash.Tests
 
 		static string Server { get { return Host.ServerLog.ToString(); } }
 
-		static int Count(string text, string part)
+		internal static int Count(string text, string part)
 		{
 			int count = 0;
 			for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1))

@@ -84,8 +84,12 @@ namespace OpenSplash.GUI.Controls
 				return;
 			}
 			
-			// Queue.Dequeue throws InvalidOperationException when nothing is queued.
-			currentExecution = executions.Dequeue();
+			// With nothing queued, the current execution plays again; with none either, Dequeue
+			// throws InvalidOperationException.
+			if (executions.Count > 0 || currentExecution == null)
+			{
+				currentExecution = executions.Dequeue();
+			}
 			
 			if (!SupportsDoubleBuffering)
 			{

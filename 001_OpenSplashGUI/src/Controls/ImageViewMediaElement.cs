@@ -68,6 +68,11 @@ namespace OpenSplash.GUI.Controls
 				// queued, and the next Play raises the error.
 				using (var bitmap = BitmapFactory.DecodeFile(LibraryService.DesignPath(execution.Design.URN).LocalPath))
 				{
+					// The decoder gives null for a file that is missing or does not decode.
+					if (bitmap == null)
+					{
+						throw new Exception(string.Format("Image [{0}] could not be decoded", execution.Design.URN));
+					}
 					imageView.SetImageBitmap(bitmap);
 				}
 				base.Enqueue(execution);

@@ -112,12 +112,18 @@ namespace OpenSplash.GUI.Controls
 				{
 					logger.ErrorFormat("Error Preparing the video for execution: {0}", ex.Message);
 					error = ex;
+					// The failed execution leaves the queue, so the next Play goes on with the one
+					// queued after it.
+					executions.Dequeue();
 				}
 		    }
 			else
 			{
 				execution = currentExecution;
-				mediaPlayer.Pause();
+				if (mediaPlayer != null)
+				{
+					mediaPlayer.Pause();
+				}
 			}
 
 			base.Play();
@@ -183,6 +189,8 @@ namespace OpenSplash.GUI.Controls
 		public bool OnError(MediaPlayer mp, MediaError what, int extra)
 		{
 			logger.ErrorFormat("Error happened... {0}", what.ToString());
+			error = new VideoViewException(what.ToString(), extra);
+			Timer.RaiseExecutionError(error);
 			
 			// Returning true marks the error as handled, so OnCompletion is not called for it.
 			return true;

@@ -53,6 +53,9 @@ namespace OpenSplash.GUI.Presenters
 
         private void presenterView_OnStopped(object sender, EventArgs e)
         {
+            // A stopped view follows no more layout changes, until it is started again.
+            layoutService.OnLayoutChanged -= new OpenSplash.Layout.OnLayoutChangedHandler(layoutService_OnLayoutChanged);
+
             // ToList copies the faces first because DestroyFace changes the collection being
             // enumerated.
             foreach (IFace face in View.Faces.ToList())

@@ -366,7 +366,10 @@ namespace OpenSplash.GUI.Presenters
 						spot = playlistService.GetDefaultSpot(15);
 					}
 
-					View.Interrupt(spot.GetExecution(designSelector));
+					if (spot != null)
+					{
+						View.Interrupt(spot.GetExecution(designSelector));
+					}
 				}
 			}
         }
@@ -401,6 +404,8 @@ namespace OpenSplash.GUI.Presenters
                 {
                     logger.Warn("Error in dispose ZonePresenter when closing socket", ex);
                 }
+
+                masterPlayerTimeoutTimer.Dispose();
             }   
 
 

@@ -1,5 +1,5 @@
-// Stand-in for Android's bitmaps: BitmapFactory really decodes the file (System.Drawing), and a
-// file that is not an image fails with an exception.
+// Stand-in for Android's bitmaps: BitmapFactory really decodes the file (System.Drawing), and for
+// a file that is missing or not an image it gives null, as on a device.
 using System;
 using System.IO;
 
@@ -32,9 +32,15 @@ namespace Android.Graphics
 	{
 		public static Bitmap DecodeFile(string pathName)
 		{
-			using (var stream = File.OpenRead(pathName))
-			using (var image = System.Drawing.Image.FromStream(stream))
-				return new Bitmap(pathName, image.Width, image.Height);
+			try {
+				using (var stream = File.OpenRead(pathName))
+				using (var image = System.Drawing.Image.FromStream(stream))
+					return new Bitmap(pathName, image.Width, image.Height);
+			} catch (IOException) {
+				return null;
+			} catch (ArgumentException) {
+				return null;
+			}
 		}
 	}
 

@@ -39,9 +39,10 @@ namespace OpenSplash.Logging.Mobile
 					ts => OpenSplash.Utils.Threading.ThreadStart (() => {
 						try {
 							var ip = IPAddress.Parse (Address);
-							// Address must parse as an IP literal. A reverse lookup turns it into
-							// the host name that TcpClient connects to.
-							client = new TcpClient (Dns.GetHostEntry (ip).HostName, Port);
+							// Address must parse as an IP literal, and TcpClient connects to that
+							// address itself.
+							client = new TcpClient (ip.AddressFamily);
+							client.Connect (ip, Port);
 							LogToSocket ();
 						} catch (Exception) {
 							// Any failure to connect or write disables this appender, so later

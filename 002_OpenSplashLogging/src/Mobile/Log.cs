@@ -10,19 +10,22 @@ namespace OpenSplash.Logging.Mobile
 	{
 		private static LoggingContext loggingContext;
 		private static List<BaseAppender> appenders;
+		private static readonly object mutex = new object ();
 		/// <summary>
-		/// Built lazily on first use. The check is not locked, so two threads logging at the very
-		/// start may each build a list, and the later assignment wins.
+		/// Built lazily on first use, under a lock, so a second thread logging at the very start
+		/// waits for the one list.
 		/// </summary>
 		internal static IEnumerable<BaseAppender> Appenders
 		{
 			get
 			{
-				if (appenders == null) {
-					ConfigureAppenders ();
+				lock (mutex) {
+					if (appenders == null) {
+						ConfigureAppenders ();
+					}
+					
+					return appenders;
 				}
-				
-				return appenders;
 			}
 		}
 

@@ -60,7 +60,7 @@ namespace OpenSplash.Diagnostics {
         public static void Assert(bool condition, string message, string detailMessage) {
 #if DEBUG
             if(!condition) {
-                Console.WriteLine("Assertion Failed! - {0}", message);
+                Console.WriteLine("Assertion Failed! - {0} - {1}", message, detailMessage);
                 Debugger.Break();
             }
 #endif

@@ -87,7 +87,7 @@ namespace OpenSplash.Tests
 				Host.Manage(Host.ManagementPort, "interrupt;Blank");
 				Wait.Until(() => ShownImage(Host.ZoneA) == "Default.png" && ShownImage(Host.ZoneB) == "Default.png", 10);
 
-				Assert.Equal("", Host.Manage(Host.ManagementPort, "interrupt;Unknown"));
+				Assert.Equal(1, (int)JObject.Parse(Host.Manage(Host.ManagementPort, "interrupt;Unknown"))["Status"]);
 				Assert.Equal("Default.png", ShownImage(Host.ZoneB));
 			}
 			finally

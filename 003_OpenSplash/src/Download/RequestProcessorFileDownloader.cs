@@ -234,12 +234,16 @@ namespace OpenSplash.Download
 					// and temp file for a later resume.
 					if (lastChunk)
 					{
-						// If another process placed the target meanwhile, the temp file is not
-						// moved, yet the download is still reported complete.
+						// If another process placed the target meanwhile, the temp file is deleted
+						// instead of moved, and the download is still reported complete.
 						if (!OpenSplash.IO.File.Exists(this.FileDownload.File.Target))
 						{
 							OpenSplash.IO.Directory.Create(System.IO.Path.GetDirectoryName(this.FileDownload.File.Target.LocalPath));
 							OpenSplash.IO.File.Move(path, this.FileDownload.File.Target);
+						}
+						else
+						{
+							this.CleanTempFile(path);
 						}
 
 						this.FileDownload.Status = FileDownloadStatus.Completed;

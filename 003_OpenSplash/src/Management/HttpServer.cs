@@ -4,6 +4,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Newtonsoft.Json;
 using OpenSplash.Logging;
 
 #endregion
@@ -116,6 +117,7 @@ namespace OpenSplash.Management
                 catch (Exception ex)
                 {
                     logger.ErrorFormat("Request Failed to process because :{0}", ex);
+                    response = JsonConvert.SerializeObject(new ManagementRequestStatus { Status = ManagementRequestStatus.RequestStatus.Error, Details = ex.Message });
                 }
 
                 logger.DebugFormat("Send TCP response : {0}", response);

@@ -88,9 +88,9 @@ namespace OpenSplash.Tests
 		}
 
 		/// <summary>
-		/// One face of two zones, A showing blue, a broken image and red, and B the clip and a broken video; zone C, outside the
-		/// layout, plays one bundle of two designs, and zone D's loop has ended. Two tasks: a
-		/// value to set, and one lacking its value.
+		/// One face of two zones, A showing blue, a broken image and red, and B the clip and a
+		/// broken video; zone C, outside the layout, plays one bundle of two designs, and zone D's
+		/// loop has ended. Two tasks: a value to set, and one lacking its value.
 		/// </summary>
 		public static ContentDescription Content(int height)
 		{

@@ -71,7 +71,6 @@ namespace OpenSplash.Tests
 			Wait.Until(() => ServiceTests.Count(Host.ServerLog.ToString(), "play log: design " + Host.Clip) >= clips + 2, 60);
 		}
 
-
 		[Fact]
 		public void InterruptsShowABundleOrTheDefaultInEveryZoneUntilHidden()
 		{

@@ -35,8 +35,9 @@ namespace OpenSplash.Tests
 
 		static void WaitForCheckIns(int checkIns)
 		{
-			int seen = Count(Server, "TaskRequest from player");
-			Wait.Until(() => Count(Server, "TaskRequest from player") >= seen + checkIns, 60);
+			var request = "TaskRequest from player " + ServiceManager.PlayerService.PlayerID;
+			int seen = Count(Server, request);
+			Wait.Until(() => Count(Server, request) >= seen + checkIns, 60);
 		}
 
 		static List<string> Query(string sql)
@@ -184,12 +185,15 @@ namespace OpenSplash.Tests
 		[Fact]
 		public void ServerTasksRunAndTheirLogsComeBack()
 		{
-			Wait.Until(() => Server.Contains("task log: task " + Host.Id("7a", 1) + " status 0"), 60);
+			// Players started by other tests check in with the same server and run the same tasks.
+			var set = "task log: task " + Host.Id("7a", 1) + " status 0 from player " + ServiceManager.PlayerService.PlayerID;
+			Wait.Until(() => Server.Contains(set), 60);
 			Assert.Equal("hello", ServiceManager.ConfigurationService.GetValue("OpenSplash.Tests", "Greeting"));
 
-			Wait.Until(() => Server.Contains("task log: task " + Host.Id("7a", 2) + " status 1"), 60);
+			Wait.Until(() => Server.Contains("task log: task " + Host.Id("7a", 2) + " status 1 from player " + ServiceManager.PlayerService.PlayerID), 60);
 			Assert.Contains("Required parameter [Value] not found", Server);
-			Assert.Equal(1, Count(Server, "task log: task " + Host.Id("7a", 1)));
+			WaitForCheckIns(1);
+			Assert.Equal(1, Count(Server, set));
 		}
 
 		[Fact]

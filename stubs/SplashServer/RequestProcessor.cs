@@ -82,7 +82,7 @@ namespace SplashServer
 			if (request is TaskRequest) {
 				var logs = ((TaskRequest)request).TaskLogs ?? new System.Collections.Generic.List<TaskLog>();
 				foreach (var t in logs)
-					Print("  task log: task {0} status {1} result [{2}] {3}", t.TaskInstanceID, t.Status, t.Result, t.Exception);
+					Print("  task log: task {0} status {1} from player {2}, result [{3}] {4}", t.TaskInstanceID, t.Status, player.PlayerID, t.Result, t.Exception);
 				return new TaskResponse { Tasks = content.Load().Tasks, Logged = logs.Any() ? logs.Max(t => t.Ran) : 0 };
 			}
 			if (request is FileRequest)

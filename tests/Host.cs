@@ -33,6 +33,9 @@ namespace OpenSplash.Tests
 
 		static Host()
 		{
+			// This process hosts two servers, a player and the readers of the players' output,
+			// each holding pool threads while it waits; Mono adds pool threads only slowly.
+			ThreadPool.SetMinThreads(64, 64);
 			Directory.CreateDirectory(ContentFolder);
 			foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "media")))
 				File.Copy(file, Path.Combine(ContentFolder, Path.GetFileName(file)));

@@ -55,7 +55,9 @@ namespace OpenSplash.Tests
 			Assert.DoesNotContain(shown, l => l.EndsWith(" - line 1"));
 			Assert.DoesNotContain("debug line", overlay);
 			Assert.Contains(" - line 6", onScreen);
-			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", File.ReadAllText(LogFile));
+			// The running player appends to the file meanwhile: it is read sharing the writing.
+			using (var log = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", log.ReadToEnd());
 			Assert.Contains("-INFO OpenSplash.Tests.LoggingTests - line 6", logcat.ToString());
 			Assert.Contains("-DEBUG OpenSplash.Tests.LoggingTests - debug line", logcat.ToString());
 		}

@@ -101,13 +101,40 @@ namespace OpenSplash.Tests
 		[Fact]
 		public void ClockDriftIsWarnedOfOnlyOverFiveMinutes()
 		{
+			// The responses are handled on the check-in thread, as the server's are, so that they
+			// do not meet a check-in on the player's database.
 			var player = (IRequestResponseService)ServiceManager.PlayerService;
-			foreach (var minutes in new[] { 4, 6 })
-				player.OnResponse(new Common.PlayerResponse
+			Exception error = null;
+			bool handled = false;
+			Network.NetworkService.OnCheckedInHandler handler = (s, e) =>
+			{
+				if (handled)
+					return;
+				try
 				{
-					ServerUtc = Hyena.DateTimeUtil.ToTimeT(DateTime.UtcNow.AddMinutes(-minutes)),
-					PlayerVariables = new List<Common.PlayerVariable> { new Common.PlayerVariable { PlayerVariableID = Host.Id("0b", 1), Name = "Location", Value = "Lobby" } }
-				});
+					foreach (var minutes in new[] { 4, 6 })
+						player.OnResponse(new Common.PlayerResponse
+						{
+							ServerUtc = Hyena.DateTimeUtil.ToTimeT(DateTime.UtcNow.AddMinutes(-minutes)),
+							PlayerVariables = new List<Common.PlayerVariable> { new Common.PlayerVariable { PlayerVariableID = Host.Id("0b", 1), Name = "Location", Value = "Lobby" } }
+						});
+				}
+				catch (Exception ex)
+				{
+					error = ex;
+				}
+				handled = true;
+			};
+			ServiceManager.NetworkService.OnCheckedIn += handler;
+			try
+			{
+				Wait.Until(() => handled, 30);
+			}
+			finally
+			{
+				ServiceManager.NetworkService.OnCheckedIn -= handler;
+			}
+			Assert.Null(error);
 
 			Wait.Until(() => Server.Contains("Time difference of ~[6] minute(s)"), 30);
 			Assert.DoesNotContain("Time difference of ~[4] minute(s)", Server);

@@ -132,7 +132,7 @@ namespace OpenSplash.GUI.Controls
 			{
 				// Always restarts from the beginning, with the design volume on both channels.
 				mediaPlayer.SeekTo(0);
-				mediaPlayer.SetVolume((float)execution.Design.Volume, (float)execution.Design.Volume);
+				mediaPlayer.SetVolume(execution.Design.Volume, execution.Design.Volume);
 				mediaPlayer.Start();
 				
 				mediaPlayerSurfaceHolder.SetSizeFromLayout();

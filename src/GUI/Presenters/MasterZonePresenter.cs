@@ -189,7 +189,6 @@ namespace OpenSplash.GUI.Presenters
             // Set when the view rejects an execution, so the next loop pass dequeues again without
             // waiting for a play.
             bool forceImmediateNext = false;
-            int currentDurationInS = 0;
             // Seconds left of the execution now showing, counted down by the readiness waits
             // below.
             int remainingToDisplay = 0;
@@ -317,8 +316,7 @@ namespace OpenSplash.GUI.Presenters
 
                             this.View.ConsumeMediaElement(execution);
 
-                            currentDurationInS = execution.DurationS;
-                            remainingToDisplay = currentDurationInS;
+                            remainingToDisplay = execution.DurationS;
 
                             // Queue next media
                             this.syncEventQueueNext.Reset();

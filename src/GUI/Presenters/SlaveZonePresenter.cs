@@ -51,7 +51,7 @@ namespace OpenSplash.GUI.Presenters
 		/// Becomes the timer interval on each Play. Queue sets it to the adjusted duration plus
 		/// MaxLatencyBetweenSpots.
 		/// </summary>
-		private int currentExecutionDurationInMs = 15000;
+		private int currentExecutionDurationInMs = InitialTimeToWaitForMaster;
 
 		protected UdpClient udp;
 		protected readonly object udpLock = new object();
@@ -156,8 +156,7 @@ namespace OpenSplash.GUI.Presenters
 
                         case SyncEvent.GeneratePlaylist:
                             logger.Debug("Sync - MessageCallback - GeneratePlaylist event received: " + splitString[3]);
-                            var receivedPlaylist = splitString[3];
-                            GeneratePlaylist(receivedPlaylist);
+                            GeneratePlaylist(splitString[3]);
                             break;
 
                     }
@@ -266,7 +265,7 @@ namespace OpenSplash.GUI.Presenters
 			}
 			else
 			{
-				logger.Debug(String.Format("Sync - Queue - Design NOT found in playlist"));
+				logger.Debug("Sync - Queue - Design NOT found in playlist");
 			}
 
 			if (!isDesignFound)

@@ -66,18 +66,18 @@ namespace OpenSplash.Logging.Mobile
 		/// </summary>
 		public class Logger : Logging.ILogger
 		{
-			private string declaringType;
+			private string loggerName;
 
 			internal Logger(Type type)
 			{
 				// Loggers made from a type are named by that type's full name, for example
 				// "My.App.Service".
-				declaringType = type.FullName;
+				loggerName = type.FullName;
 			}
 
 			internal Logger(string name)
 			{
-				declaringType = name;
+				loggerName = name;
 			}
 
 			#region ILogger implementation
@@ -94,7 +94,7 @@ namespace OpenSplash.Logging.Mobile
 			/// </summary>
 			private void Append(LoggingLevel level, object message, Exception error)
 			{
-				var le = new LoggingEvent (DateTime.Now, LogManager.UUID, System.Threading.Thread.CurrentThread.ManagedThreadId, level, declaringType, message.ToString (), error);
+				var le = new LoggingEvent (DateTime.Now, LogManager.UUID, System.Threading.Thread.CurrentThread.ManagedThreadId, level, loggerName, message.ToString (), error);
 				
 				// A throwing appender stops the appenders after it for this event, and the
 				// exception reaches the caller.

@@ -350,10 +350,10 @@ namespace OpenSplash.Download
 			/// </summary>
 			public static Action<PartialDownloadDataObject, IEnumerable<IDbDataParameter>> FillParameters = (PartialDownloadDataObject instance, IEnumerable<IDbDataParameter> parameters) =>
 			{
-				((IDataParameter)parameters.Where(p => p.ParameterName == "@TempFileID").First()).Value = instance.TempFileID;
-				((IDataParameter)parameters.Where(p => p.ParameterName == "@ServerFileID").First()).Value = instance.ServerFileID;
-				((IDataParameter)parameters.Where(p => p.ParameterName == "@BytesDownloaded").First()).Value = instance.BytesDownloaded;
-				((IDataParameter)parameters.Where(p => p.ParameterName == "@CurrentChunkIndex").First()).Value = instance.CurrentChunkIndex;
+				parameters.Where(p => p.ParameterName == "@TempFileID").First().Value = instance.TempFileID;
+				parameters.Where(p => p.ParameterName == "@ServerFileID").First().Value = instance.ServerFileID;
+				parameters.Where(p => p.ParameterName == "@BytesDownloaded").First().Value = instance.BytesDownloaded;
+				parameters.Where(p => p.ParameterName == "@CurrentChunkIndex").First().Value = instance.CurrentChunkIndex;
 			};
 		}
 	}

@@ -53,9 +53,9 @@ namespace OpenSplash.Library
                     record.GetValues(values);
                     return new DesignFileDataObject()
                     {
-						DesignID = (System.Guid)values.GetValue<System.Guid>(selectColumnCache["DesignID"]),
-						URN = (System.String)values.GetValue<System.String>(selectColumnCache["URN"]),
-						Checksum = (System.String)values.GetValue<System.String>(selectColumnCache["Checksum"])
+						DesignID = values.GetValue<System.Guid>(selectColumnCache["DesignID"]),
+						URN = values.GetValue<System.String>(selectColumnCache["URN"]),
+						Checksum = values.GetValue<System.String>(selectColumnCache["Checksum"])
 					};
                 };
 				PopulateSelectCache(DesignFileDataObject.columns, tableName, ref selectColumnCache, ref SelectSql);
@@ -90,14 +90,14 @@ namespace OpenSplash.Library
                     record.GetValues(values);
                     return new DesignAdditionalFileDataObject()
                     {
-                        DesignAdditionalFileID = (System.Guid)values.GetValue<System.Guid>(selectColumnCache["DesignAdditionalFileID"]),
-                        DesignID = (System.Guid)values.GetValue<System.Guid>(selectColumnCache["DesignID"]),
-                        Name = (System.String)values.GetValue<System.String>(selectColumnCache["Name"]),
-                        Checksum = (System.String)values.GetValue<System.String>(selectColumnCache["Checksum"]),
-                        LastModifiedOnUtc = (System.DateTime)values.GetValue<System.DateTime>(selectColumnCache["LastModifiedOnUtc"]),
-                        FileID = (System.Guid)values.GetValue<System.Guid>(selectColumnCache["FileID"]),
-                        EnableExternalAdditionalFiles = (System.Boolean)values.GetValue<System.Boolean>(selectColumnCache["EnableExternalAdditionalFiles"]),
-                        ExternalAdditionalFilesFolderName = (System.String)values.GetValue<System.String>(selectColumnCache["ExternalAdditionalFilesFolderName"])
+                        DesignAdditionalFileID = values.GetValue<System.Guid>(selectColumnCache["DesignAdditionalFileID"]),
+                        DesignID = values.GetValue<System.Guid>(selectColumnCache["DesignID"]),
+                        Name = values.GetValue<System.String>(selectColumnCache["Name"]),
+                        Checksum = values.GetValue<System.String>(selectColumnCache["Checksum"]),
+                        LastModifiedOnUtc = values.GetValue<System.DateTime>(selectColumnCache["LastModifiedOnUtc"]),
+                        FileID = values.GetValue<System.Guid>(selectColumnCache["FileID"]),
+                        EnableExternalAdditionalFiles = values.GetValue<System.Boolean>(selectColumnCache["EnableExternalAdditionalFiles"]),
+                        ExternalAdditionalFilesFolderName = values.GetValue<System.String>(selectColumnCache["ExternalAdditionalFilesFolderName"])
                     };
                 };
 
@@ -152,10 +152,10 @@ namespace OpenSplash.Library
                     record.GetValues(values);
                     return new PlayLogDataObject()
                     {
-                        PlayerID = (System.Guid)values.GetValue<System.Guid>(selectColumnCache["PlayerID"]),
-                        DesignID = (System.Guid)values.GetValue<System.Guid>(selectColumnCache["DesignID"]),
-                        BookingID = (System.Nullable<System.Guid>)values.GetValue<System.Nullable<System.Guid>>(selectColumnCache["BookingID"]),
-                        Played = (long)values.GetValue<long>(selectColumnCache["Played"])
+                        PlayerID = values.GetValue<System.Guid>(selectColumnCache["PlayerID"]),
+                        DesignID = values.GetValue<System.Guid>(selectColumnCache["DesignID"]),
+                        BookingID = values.GetValue<System.Nullable<System.Guid>>(selectColumnCache["BookingID"]),
+                        Played = values.GetValue<long>(selectColumnCache["Played"])
                     };
                 };
 
@@ -169,10 +169,10 @@ namespace OpenSplash.Library
                 };
                 
 				PlayLogDataObject.FillParameters  = (PlayLogDataObject instance, IEnumerable<System.Data.IDbDataParameter> parameters) => {
-					((System.Data.IDataParameter)parameters.Where(p => ((System.Data.IDataParameter)p).ParameterName == "@PlayerID").First()).Value = instance.PlayerID;
-					((System.Data.IDataParameter)parameters.Where(p => ((System.Data.IDataParameter)p).ParameterName == "@DesignID").First()).Value = instance.DesignID;
-					((System.Data.IDataParameter)parameters.Where(p => ((System.Data.IDataParameter)p).ParameterName == "@BookingID").First()).Value = instance.BookingID;
-					((System.Data.IDataParameter)parameters.Where(p => ((System.Data.IDataParameter)p).ParameterName == "@Played").First()).Value = instance.Played;
+					parameters.Where(p => p.ParameterName == "@PlayerID").First().Value = instance.PlayerID;
+					parameters.Where(p => p.ParameterName == "@DesignID").First().Value = instance.DesignID;
+					parameters.Where(p => p.ParameterName == "@BookingID").First().Value = instance.BookingID;
+					parameters.Where(p => p.ParameterName == "@Played").First().Value = instance.Played;
 				};
 
 				// If CorePlayLog has a unique key, a repeated entry overwrites the stored row
@@ -660,9 +660,7 @@ namespace OpenSplash.Library
 		{		
 			// The control file sits inside the folder's temp copy and is skipped when that folder
 			// is moved into the media directory.
-			var controlFile = LibraryService.DesignTempPath(Path.Combine(directory, "@@@CONTROL@@@.txt"));
-
-			return controlFile;
+			return LibraryService.DesignTempPath(Path.Combine(directory, "@@@CONTROL@@@.txt"));
 		}
 
 		private void RefreshDesignManifest()
@@ -671,7 +669,7 @@ namespace OpenSplash.Library
 			{	
 				this.manifestDesigns.Clear();
 
-				List<DesignFileDataObject> designFileData = this.dalc.Query<DesignFileDataObject>(DesignFileDataObject.SelectSql, DesignFileDataObject.Read).Select(dfdo => dfdo).ToList();
+				List<DesignFileDataObject> designFileData = this.dalc.Query<DesignFileDataObject>(DesignFileDataObject.SelectSql, DesignFileDataObject.Read).ToList();
 
 				foreach (DesignFileDataObject design in designFileData)
 				{
@@ -748,7 +746,7 @@ namespace OpenSplash.Library
 			// subdirectories.
 			List<string> files = new List<string>();
 
-			files.AddRange(OpenSplash.IO.Directory.GetFiles(directory).Select(df => df));
+			files.AddRange(OpenSplash.IO.Directory.GetFiles(directory));
 
 			foreach (string item in OpenSplash.IO.Directory.GetDirectories(directory))
 			{

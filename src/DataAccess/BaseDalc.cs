@@ -145,8 +145,7 @@ namespace OpenSplash.DataAccess
         /// </returns>
         protected IDbCommand CreateCommand()
         {
-            IDbCommand command = conn.CreateCommand();
-            return command;
+            return conn.CreateCommand();
         }
 
         /// <summary>
@@ -267,8 +266,7 @@ namespace OpenSplash.DataAccess
         /// </returns>
         public IDbDataParameter CreateInParameter(string name, DbType type)
         {
-            IDbDataParameter parameter = CreateParameter(name, type, ParameterDirection.Input);
-            return parameter;
+            return CreateParameter(name, type, ParameterDirection.Input);
         }
 
         /// <summary>
@@ -285,8 +283,7 @@ namespace OpenSplash.DataAccess
         /// </returns>
         public IDbDataParameter CreateInParameter(string name, DbType type, object value)
         {
-            IDbDataParameter parameter = CreateParameter(name, type, value, ParameterDirection.Input);
-            return parameter;
+            return CreateParameter(name, type, value, ParameterDirection.Input);
         }
 
         /// <summary>
@@ -306,8 +303,7 @@ namespace OpenSplash.DataAccess
         /// </returns>
         protected IDbDataParameter CreateInParameter(string name, DbType type, int size, object value)
         {
-            IDbDataParameter parameter = CreateParameter(name, type, value, size, ParameterDirection.Input);
-            return parameter;
+            return CreateParameter(name, type, value, size, ParameterDirection.Input);
         }
 
         /// <summary>
@@ -324,8 +320,7 @@ namespace OpenSplash.DataAccess
         /// </returns>
         protected IDbDataParameter CreateOutParameter(string name, DbType type)
         {
-            IDbDataParameter parameter = CreateParameter(name, type, ParameterDirection.Output);
-            return parameter;
+            return CreateParameter(name, type, ParameterDirection.Output);
         }
 
         /// <summary>
@@ -345,8 +340,7 @@ namespace OpenSplash.DataAccess
         /// </returns>
         protected IDbDataParameter CreateOutParameter(string name, DbType type, int size)
         {
-            IDbDataParameter parameter = CreateParameter(name, type, size, ParameterDirection.Output);
-            return parameter;
+            return CreateParameter(name, type, size, ParameterDirection.Output);
         }
 
         /// <summary>

@@ -85,8 +85,7 @@ namespace OpenSplash.Playlist
 
         Request IRequestResponseService.GetRequest()
         {
-            var request = new OpenSplash.Common.PlaylistRequest();
-            return request;
+            return new OpenSplash.Common.PlaylistRequest();
         }
 
         /// <summary>

@@ -31,22 +31,12 @@ namespace OpenSplash.Network.Rest
         /// </summary>
         public Agatha.Common.Response[] Process(params Agatha.Common.Request[] requests)
         {
-            IWcfRequestProcessor processor = null;
-            processor = GetChannel();
-
-            Response[] response;
-
-            response = processor.Process(requests);
-
-            return response;
+            return GetChannel().Process(requests);
         }
 
         public void ProcessOneWayRequests(params OneWayRequest[] requests)
         {
-            IWcfRequestProcessor processor = null;
-            processor = GetChannel();
-
-            processor.Process(requests);
+            GetChannel().Process(requests);
         }
 
         #endregion
@@ -79,14 +69,7 @@ namespace OpenSplash.Network.Rest
 
         public Agatha.Common.Response[] Process(params Agatha.Common.Request[] requests)
         {
-            IWcfRequestProcessor processor = null;
-            processor = GetChannel();
-
-            Response[] response;
-
-            response = processor.Process(requests);
-
-            return response;
+            return GetChannel().Process(requests);
         }
 
         public void ProcessOneWayRequests(params OneWayRequest[] requests)

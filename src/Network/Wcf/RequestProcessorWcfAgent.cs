@@ -37,9 +37,7 @@ namespace OpenSplash.Network.Wcf
             {
                 channel = this.GetChannel();
 
-                var responses = channel.Process(requests);
-
-                return responses;
+                return channel.Process(requests);
             }
             finally
             {

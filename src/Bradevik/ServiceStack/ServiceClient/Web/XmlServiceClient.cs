@@ -58,9 +58,7 @@ namespace Bradevik.ServiceStack.ServiceClient.Web
                 response = responseStream.ReadToEnd();
             }
 
-            var deserializedResponse = (T)DataContractDeserializer.Instance.Parse(response, typeof(T));
-
-            return deserializedResponse;
+            return (T)DataContractDeserializer.Instance.Parse(response, typeof(T));
         }
     }
 }

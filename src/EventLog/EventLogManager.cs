@@ -207,8 +207,7 @@ namespace OpenSplash.EventLog
 		{
 			lock (mutex)
 			{
-				(from elsdo in dalc.Query<EventSourceDataObject>( EventSourceDataObject.SelectSql, EventSourceDataObject.Read ) 
-				select elsdo).ToList().ForEach (els =>
+				dalc.Query<EventSourceDataObject>( EventSourceDataObject.SelectSql, EventSourceDataObject.Read ).ToList().ForEach (els =>
 				{
 					var es = new EventSource (els.SourceID, els.Name);
 

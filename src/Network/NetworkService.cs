@@ -361,8 +361,7 @@ namespace OpenSplash.Network
                 // Without an earlier retry time, the next run is now plus the interval.
                 if (!checkInDateTime.HasValue)
                 {
-                    DateTime now = DateTime.Now;
-                    checkInDateTime = now.Add(this.CurrentCheckInInterval);
+                    checkInDateTime = DateTime.Now.Add(this.CurrentCheckInInterval);
                 }
                 checkinJob.Run.From((DateTime)checkInDateTime).Every.TimeSpan(this.CurrentCheckInInterval);
                 checkinJob.Data = nextCheckInType;

@@ -409,7 +409,7 @@ namespace OpenSplash.Player
                 if (disposing)
                 {
                     // Dispose managed resources.
-                    if (dalc != null && dalc != null)
+                    if (dalc != null)
                     {
                         dalc.Dispose();
                     }

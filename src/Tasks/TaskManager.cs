@@ -90,7 +90,7 @@ namespace OpenSplash.Tasks
                 }
                 catch (Exception ex)
                 {
-                    logger.Warn(string.Format("Error initialising command [{0}]", new object[] { task.ID }), ex);
+                    logger.Warn(string.Format("Error initialising command [{0}]", task.ID), ex);
                 }
             }
 

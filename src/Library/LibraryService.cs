@@ -102,7 +102,7 @@ namespace OpenSplash.Library
 
         Request IRequestResponseService.GetRequest()
         {
-            var playlogs = libraryManager.LoadPlayLogs().ToList().Select(pl => pl);
+            var playlogs = libraryManager.LoadPlayLogs().ToList();
 
             var maxPopUploadSizeBytes = Convert.ToInt32(ServiceManager.ConfigurationService.GetValue("OpenSplash.Library", "LibraryService.MaxPlayLogUploadB", "10240")); //Default 10KB
 

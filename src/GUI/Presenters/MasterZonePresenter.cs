@@ -259,19 +259,19 @@ namespace OpenSplash.GUI.Presenters
                         // Prepare execution before queueing
                         execution.RunInSync = false;
                         // Zero marks a non-video execution with no sync port.
-                        int udpPort = 0;
+                        int executionUdpSyncPort = 0;
 
                         if (execution.Design != null && execution.Design.MediaType == MediaType.Video)
                         {
                             // Create sync broadcasting port
-                            udpPort = this.executionUdpSyncPorts[executionUdpSyncPortsIndex];
+                            executionUdpSyncPort = this.executionUdpSyncPorts[executionUdpSyncPortsIndex];
                             executionUdpSyncPortsIndex++;
 
                             // Wraps after the fifth port, for example 16004 is followed by 16000
                             // again.
                             if (executionUdpSyncPortsIndex >= executionUdpSyncPorts.Count) executionUdpSyncPortsIndex = 0;
                         }
-                        execution.CustomParams = udpPort.ToString();
+                        execution.CustomParams = executionUdpSyncPort.ToString();
 
                         // And finally queue the execution
                         if (this.View.Queue(execution, out waitExecution, true))

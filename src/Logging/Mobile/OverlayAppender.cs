@@ -21,11 +21,15 @@ namespace OpenSplash.Logging.Mobile
 			// DEBUG events are skipped so they do not push more useful lines out of the five-line
 			// window.
 			if (loggingEvent.Level != LoggingLevel.DEBUG) {
-				messages.Push (logString);
 				var sb = new StringBuilder ();
-					
-				foreach (string element in messages.Stack) {
-					sb.AppendLine (element);	
+
+				// Threads log at once, so the lines are pushed and joined under a lock; the event
+				// is raised outside it.
+				lock (messages) {
+					messages.Push (logString);
+					foreach (string element in messages.Stack) {
+						sb.AppendLine (element);	
+					}
 				}
 					
 				if (LogManager.LogAppended != null) {
